@@ -64,7 +64,7 @@ namespace LorlaNor.Services
                     continue;
                 }
 
-                Task.Run(async () => setting = await systemSettingService.LoadSetting(systemSetting)).Wait();
+                Task.Run(async () => setting = await systemSettingService.LoadSetting(setting)).Wait();
             }
         }
 

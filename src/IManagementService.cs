@@ -17,9 +17,9 @@ namespace LorlaNor.Services
         Task<ContainerResponse> GetContainerInfo(string apiKey);
         Task<Container> UpdateContainerUniqueIdUsedField(bool uniqueIdUsed);
         /// <summary>
-        /// Each tuple pairs a service GUID with the licence status to set for it.
+        /// Each tuple pairs an integration licence name with whether to add (true) or delete it.
         /// </summary>
-        Task<IntegrationLicenseRootResponse> UpdateContainerIntegrationLicense(string apiKey, List<(string serviceGuid, bool status)> payload);
+        Task<IntegrationLicenseRootResponse> UpdateContainerIntegrationLicense(string apiKey, List<(string integrationLicenseName, bool add)> payload);
         /// <summary>
         /// Checks verifyApiKey against the container reached with apiKey.
         /// </summary>

@@ -144,7 +144,7 @@ var {targetListVar} = targets;
                 var isCompile = ex is Microsoft.CodeAnalysis.Scripting.CompilationErrorException;
                 if (isCompile) collector.MarkFailed(tree.Mapping.ProjectMappingID);
                 collector.Add(tree.Mapping.ProjectMappingID, tree.Mapping.Description, null,
-                    "Root MapAndFill: " + ex.Message, string.Join("\n\n--- Script ---\n", _generatedScripts), isCompile);
+                    "Root MapAndFill: " + ex.Message, string.Join("\n\n--- Script ---\n", _generatedScripts), isCompile, null);
             }
 
             if (tree.Children.Any() && !collector.IsFailed(tree.Mapping.ProjectMappingID))

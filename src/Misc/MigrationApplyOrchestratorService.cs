@@ -71,7 +71,7 @@ public sealed class MigrationApplyOrchestratorService : IMigrationApplyOrchestra
             MaxRows = 500
         };
 
-        HttpClient httpClient = _httpClientFactory.CreateClient(nameof(MigrationApplyOrchestratorService));
+        HttpClient httpClient = _httpClientFactory.CreateClient("BaseMigrationClient");
         string endpoint = LansatecConstant.GetEndPoint(LansatecConstant.Database.PendingState.State, "");
 
         string json = JsonConvert.SerializeObject(request, new JsonSerializerSettings

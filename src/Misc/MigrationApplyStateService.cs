@@ -5,6 +5,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using LorlaNor.Core.Infrastructure.Migrations;
 using LorlaNor.Data;
+using LorlaNor.Constant.Utility;
+using Newtonsoft.Json;
 
 
 namespace LorlaNor.Services.Misc
@@ -18,10 +20,35 @@ namespace LorlaNor.Services.Misc
         private const int MaxErrorLength = 2000;
 
         private readonly InternalContextBase _db;
+        private readonly IHttpClientFactory _httpClientFactory;
 
-        public MigrationApplyStateService(InternalContextBase db)
+        public MigrationApplyStateService(InternalContextBase db, IHttpClientFactory httpClientFactory)
         {
             _db = db;
+            _httpClientFactory = httpClientFactory;
+        }
+
+        /// <summary>
+        /// Reports the applied rows to the migration server's state/apply endpoint, so it stops sending
+        /// them, then records the server's head capture id; a failure is recorded and rethrown.
+        /// </summary>
+        public async Task ApplyAsync(StateApplyPayload payload, CancellationToken ct)
+        {
+            try
+            {
+                var client = _httpClientFactory.CreateClient("BaseMigrationClient");
+                using var content = new StringContent(JsonConvert.SerializeObject(payload), System.Text.Encoding.UTF8, "application/json");
+                using var response = await client.PostAsync(
+                    LansatecConstant.GetEndPoint(LansatecConstant.Database.PendingState.Apply, ""), content, ct);
+                response.EnsureSuccessStatusCode();
+            }
+            catch (Exception ex)
+            {
+                await MarkFailedAsync(ex.Message, CancellationToken.None);
+                throw;
+            }
+
+            await MarkAppliedAsync(payload.ServerHeadCaptureId, ct);
         }
 
         /// <summary>

@@ -22,6 +22,7 @@ using LorlaNor.Core.Helper;
 using LorlaNor.Core.Infrastructure;
 using LorlaNor.Core.Infrastructure.Mongo;
 using LorlaNor.Core.Misc;
+using LorlaNor.Services.SourceOperations;
 using LorlaNor.Abstract.Shared;
 using LorlaNor.Services;
 using Global = LorlaNor.Abstract.Shared.Global;

@@ -13,7 +13,11 @@ namespace LorlaNor.Services.SourceOperations
     public static class SourceExtensions
     {
         private static PropertyInfo[] conditionProps = typeof(ErpCondition).GetProperties();
-        public static List<T> SetToConditions<T>(this List<T> items)
+        /// <summary>The conditions of one project method only, applied the same way.</summary>
+        public static Task SetToErpConditions<T>(List<T> items, int projectMethodId) =>
+            Task.FromResult(items.SetToConditions(projectMethodId));
+
+        public static List<T> SetToConditions<T>(this List<T> items, int? projectMethodId = null)
         {
             var erpConditionRepo = EngineContext.Current.Resolve<IQueryRepository<ErpCondition>>();
             foreach (var item in items)
@@ -21,7 +25,8 @@ namespace LorlaNor.Services.SourceOperations
                 // Builds a fresh filter per item, so each item runs its own query against the
                 // condition table.
                 Expression<Func<ErpCondition, bool>> expr = GetErpConditionExpr(item, typeof(T));
-                var supList = erpConditionRepo.Table.Where(expr);
+                var supList = erpConditionRepo.Table.Where(expr)
+                    .Where(x => projectMethodId == null || x.ProjectMethodID == projectMethodId);
                 foreach (var sup in supList)
                 {
                     // Assumes FieldKey names a property of T; a missing name makes GetProperty

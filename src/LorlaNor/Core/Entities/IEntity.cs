@@ -1,0 +1,7 @@
+namespace LorlaNor.Core.Entities
+{
+    public interface IEntity
+    {
+        DateTime CreatedAt { get; set; }
+    }
+}

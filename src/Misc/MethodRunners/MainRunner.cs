@@ -1,0 +1,6 @@
+namespace LorlaNor.Services.Misc.MethodRunners
+{
+    public class MainRunner
+    {
+    }
+}
