@@ -1,12 +1,19 @@
+using System.Diagnostics;
 using System.Net.WebSockets;
 using System.Text;
-using EntityModel.Internal;
-using LorlaNor.Core;
-using LorlaNor.Services.Settings;
+using LorlaNor.Core.Configuration;
+using LorlaNor.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace LorlaNor.Tests;
+
+/// <summary>An app-setting group kept in the "Settings" table.</summary>
+public class General : ISystemSetting
+{
+    public string ApiKey { get; set; }
+    public int? RetryCount { get; set; }
+}
 
 [Collection("App")]
 public class StartupTests
@@ -36,5 +43,76 @@ public class StartupTests
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var received = await socket.ReceiveAsync(buffer, timeout.Token);
         Assert.Contains("row 42 changed", Encoding.UTF8.GetString(buffer, 0, received.Count));
+    }
+
+    [Fact]
+    public async Task Loading_settings_fills_the_registered_singletons_from_both_tables()
+    {
+        await _fixture.Sql("""
+            INSERT INTO "Settings" ("GroupKey", "Key", "Value") VALUES ('General', 'retrycount', '3');
+            INSERT INTO "SystemSettings" ("SettingGroupKey", "SettingKey", "SettingValue") VALUES ('SampleSourceSetting', 'PageSize', '25');
+            """);
+
+        _fixture.App.LoadSettings();
+
+        Assert.Equal(3, _fixture.App.Services.GetRequiredService<General>().RetryCount);
+        var sampleSetting = _fixture.App.Services.GetRequiredService(
+            Type.GetType("LorlaNor.Source.Sample.SampleSourceSetting, LorlaNor.Source.Sample", true));
+        Assert.Equal(25, sampleSetting.GetType().GetProperty("PageSize").GetValue(sampleSetting));
+        await _fixture.Sql("""DELETE FROM "Settings"; DELETE FROM "SystemSettings";""");
+    }
+
+    [Fact]
+    public async Task Without_a_key_the_program_runs_restricted_and_with_one_the_refused_key_stops_it()
+    {
+        const string database = "lorlanor_keytest";
+        await AppFixture.RecreateDatabaseAsync(database);
+
+        var restricted = await RunProgram(database, untilHealthy: true);
+        Assert.Contains("General / ApiKey ayarı bulunamadı", restricted);
+
+        await using (var connection = new Npgsql.NpgsqlConnection(AppFixture.ConnectionString(database)))
+        {
+            await connection.OpenAsync();
+            await new Npgsql.NpgsqlCommand("""INSERT INTO "Settings" ("GroupKey", "Key", "Value") VALUES ('General', 'ApiKey', 'any-key')""", connection).ExecuteNonQueryAsync();
+        }
+
+        var refused = await RunProgram(database, untilHealthy: false);
+        Assert.Contains("Error retrieving container information.", refused);
+    }
+
+    private static async Task<string> RunProgram(string database, bool untilHealthy)
+    {
+        var args = AppFixture.Args(database).Select(a => a.Replace(AppFixture.Url, "http://127.0.0.1:5191"));
+        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppFixture.Root, "src", "bin", "Debug", "net10.0", "LorlaNor.Services.dll") }.Concat(args))
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true
+        };
+        using var process = Process.Start(start)!;
+        var output = new StringBuilder();
+        process.OutputDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+
+        using var client = new HttpClient();
+        for (var i = 0; i < 60 && !process.HasExited; i++)
+        {
+            await Task.Delay(500);
+            if (untilHealthy && (await Try(() => client.GetAsync("http://127.0.0.1:5191/health")))?.IsSuccessStatusCode == true)
+                break;
+        }
+
+        if (!process.HasExited)
+            process.Kill(true);
+        await process.WaitForExitAsync();
+        lock (output) return output.ToString();
+    }
+
+    private static async Task<HttpResponseMessage> Try(Func<Task<HttpResponseMessage>> call)
+    {
+        try { return await call(); }
+        catch (HttpRequestException) { return null; }
     }
 }

@@ -1,0 +1,21 @@
+// Sample source plug-in used by the scripts and tests, standing in for the real plug-ins that can't be had
+// here. Its event consumer: registered scoped by AddGeneralServices and called by EventPublisher for a
+// source whose type is "Sample" (this assembly holds the [SourceType("Sample", ...)] class).
+
+using LorlaNor.Abstract.Entities.Sample;
+using LorlaNor.Core.Events;
+
+namespace LorlaNor.Source.Sample
+{
+    public class SampleStockChangedConsumer : IConsumer<SampleStockChangedEvent>
+    {
+        /// <summary>"Sample handled {Sku} x{Quantity} for source {sourceId}".</summary>
+        public Task<object> HandleEventAsync(SampleStockChangedEvent eventMessage, int sourceId, object[] parameters)
+        {
+            if (eventMessage == null)
+                throw new ArgumentNullException(nameof(eventMessage));
+            return Task.FromResult<object>(
+                $"Sample handled {eventMessage.Sku} x{eventMessage.Quantity} for source {sourceId}");
+        }
+    }
+}
