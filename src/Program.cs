@@ -31,6 +31,9 @@ public static class Program
 
     public static WebApplication Build(string[] args)
     {
+        // Local times (DateTime.Now) and UTC times are both stored as given, in "timestamp without time zone";
+        // Npgsql reads this once, at its first use.
+        AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         var configuration = builder.Configuration;
 

@@ -27,9 +27,9 @@ public sealed class AppFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        await RecreateDatabaseAsync(Database);
         Directory.CreateDirectory(TempPath);
         App = Program.Build(Args(Database));
+        await RecreateDatabaseAsync(Database);
         Program.Start(App);
         await App.StartAsync();
     }

@@ -65,11 +65,11 @@ public class StartupTests
     [Fact]
     public async Task Without_a_key_the_program_runs_restricted_and_with_one_the_refused_key_stops_it()
     {
-        const string database = "lorlanor_keytest";
+        var database = AppFixture.Database + "_key";
         await AppFixture.RecreateDatabaseAsync(database);
 
         var restricted = await RunProgram(database, untilHealthy: true);
-        Assert.Contains("General / ApiKey ayarı bulunamadı", restricted);
+        Assert.True(restricted.Contains("General / ApiKey ayarı bulunamadı"), restricted);
 
         await using (var connection = new Npgsql.NpgsqlConnection(AppFixture.ConnectionString(database)))
         {
@@ -83,7 +83,8 @@ public class StartupTests
 
     private static async Task<string> RunProgram(string database, bool untilHealthy)
     {
-        var args = AppFixture.Args(database).Select(a => a.Replace(AppFixture.Url, "http://127.0.0.1:5191"));
+        var url = AppFixture.Url[..^1] + "1";
+        var args = AppFixture.Args(database).Select(a => a.Replace(AppFixture.Url, url));
         var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppFixture.Root, "src", "bin", "Debug", "net10.0", "LorlaNor.Services.dll") }.Concat(args))
         {
             RedirectStandardOutput = true,
@@ -100,7 +101,7 @@ public class StartupTests
         for (var i = 0; i < 60 && !process.HasExited; i++)
         {
             await Task.Delay(500);
-            if (untilHealthy && (await Try(() => client.GetAsync("http://127.0.0.1:5191/health")))?.IsSuccessStatusCode == true)
+            if (untilHealthy && (await Try(() => client.GetAsync(url + "/health")))?.IsSuccessStatusCode == true)
                 break;
         }
 

@@ -108,6 +108,18 @@ namespace LorlaNor.Services.Misc
             Type genericInterfaceDefinition)
         {
             var result = new System.Collections.Generic.List<MapperRegistration>();
+            // A provider does not list its registrations: the closed forms of the interface that the classes of the
+            // loaded assemblies referencing it implement are asked of it, and each registration it resolves is kept.
+            var closedInterfaces = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(a => a == genericInterfaceDefinition.Assembly || a.GetReferencedAssemblies().Any(r => r.Name == genericInterfaceDefinition.Assembly.GetName().Name))
+                .SelectMany(a => { try { return a.GetTypes(); } catch (System.Reflection.ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .Where(t => t.IsClass && !t.IsAbstract)
+                .SelectMany(t => t.GetInterfaces())
+                .Where(i => i.IsGenericType && !i.ContainsGenericParameters && i.GetGenericTypeDefinition() == genericInterfaceDefinition)
+                .Distinct();
+            foreach (var interfaceType in closedInterfaces)
+                foreach (var service in serviceProvider.GetServices(interfaceType))
+                    result.Add(new MapperRegistration { InterfaceType = interfaceType.ToString(), ImplementationType = service.GetType().FullName });
             return result;
         }
 

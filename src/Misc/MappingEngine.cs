@@ -377,7 +377,7 @@ var {parentVar} = extra;
             if (int.TryParse(formule, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var intValue))
                 return intValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (decimal.TryParse(formule, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var decimalValue))
-                return decimalValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
+                return decimalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + "m";
             return "\"" + formule.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
         }
 
@@ -689,7 +689,7 @@ using {targetListType.Namespace};
 using static LorlaNor.Core.Mapping.MappingExtensions;
 using System.Collections.Generic;
 
-var {parentAlias} = item;
+{(parentAlias == "item" ? "" : $"var {parentAlias} = item;")}
 var {targetListVar} = new List<{targetListType.Name}>();
 
 {sb}";

@@ -139,7 +139,8 @@ namespace LorlaNor.Services.Misc
                             grp => grp.UserAuthorizationGroupID,
                             (usr, grp) => new { usr, grp })
                       .Where(x => matchedGroupIDs.Contains(x.grp.UserAuthorizationGroupID))
-                      .Select(x => x.usr.UserID);
+                      .Select(x => x.usr.UserID)
+                      .ToList();
 
             // One timestamp is shared by every recipient of this send.
             var createdAt = DateTime.Now;

@@ -10,7 +10,7 @@
 //     ignoring case; a value is matched against the field's JSON text (strings unquoted, 12, true, null).
 //   GET /SystemMigrate/ValidationSnapshot?include_total_count=true
 //     -> { "Entities": { "<EntityName>": count, ... }, "TotalCount": n (only when asked) }
-// Stand-in-only: POST /_stub/entities/{EntityName} (JSON array, appended), DELETE /_stub/entities[/{EntityName}].
+// Stand-in-only: POST /_stub/entities/{EntityName} (JSON array, appended).
 using System.Text.Json.Nodes;
 
 namespace HttpStub;
@@ -33,11 +33,6 @@ static class ContainerApiStub
                 list.AddRange(items.Select(i => i?.DeepClone()));
                 return Results.Json(new { EntityName = entityName, Added = items.Count, Count = list.Count });
             }
-        });
-        g.MapDelete("/_stub/entities", () => { lock (Gate) Entities.Clear(); return Results.Json(new { Cleared = true }); });
-        g.MapDelete("/_stub/entities/{entityName}", (string entityName) =>
-        {
-            lock (Gate) return Results.Json(new { EntityName = entityName, Cleared = Entities.Remove(entityName) });
         });
 
         g.MapGet("/SystemMigrate/ValidationSnapshot", (bool? include_total_count) =>

@@ -39,9 +39,6 @@ app.UseRouting();
 // 5101 management (activation/licence server): refuses every API key and every call, on every route.
 app.Map("/management/{**path}", () => Stub.Error(403, "Forbidden: API key refused by the management stand-in."));
 
-foreach (var role in roles.Skip(1))
-    app.MapGet($"/{role}/_stub/health", () => Results.Json(new { Role = role, Status = "ok" }));
-
 WorkerStub.Map(app.MapGroup("/worker"));
 UserStubs.MapIdentity(app.MapGroup("/identity/api/v1/ContainerUser"));
 UserStubs.MapLegacyAuth(app.MapGroup("/legacyauth/api"));

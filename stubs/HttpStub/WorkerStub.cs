@@ -4,25 +4,20 @@
 //
 // Worker (job scheduler), client src/WorkerService.cs: every call is a GET. Per trigger name it keeps the
 // jobs added to it and their state (names from src/SchedulingProcesses/CronStatus.cs):
-// AddJob -> WAITING, StartJob/StartAllJob -> RUNNING, any Stop* -> STOPPED, RemoveJob -> gone.
+// AddJob -> WAITING, StartJob/StartAllJob -> RUNNING, any Stop* -> STOPPED, RemoveJob -> gone,
+// UpdateJob -> new definition, state kept. GetAllJobs lists [{JobName, State, Definition}];
+// State answers {Trigger, IsRunning, JobCount, Jobs: {name: state}}.
 using System.Text.Json.Nodes;
 
 namespace HttpStub;
 
 static class WorkerStub
 {
-    // Mirrors src/SchedulingProcesses/CronStatus.cs (numbers kept).
-    enum CronStatus { STARTING, WAITING, QUEUED, PROCESSING, RUNNING, COMPLETED, STOPPING, WILLBESTOPPED, STOPPED, DELETED, DELETING }
-
     sealed class Job
     {
         public string JobName { get; set; }
-        public string State => Status.ToString();
-        public int StateCode => (int)Status;
+        public string State { get; set; }
         public JsonNode Definition { get; set; }
-        public DateTime AddedAt { get; set; }
-        public DateTime UpdatedAt { get; set; }
-        internal CronStatus Status;
     }
 
     static readonly Dictionary<string, Dictionary<string, Job>> Triggers = new();
@@ -32,33 +27,22 @@ static class WorkerStub
     {
         g.MapGet("/AddJob/{trigger}", (string trigger, string body) => Upsert(trigger, body, add: true));
         g.MapGet("/UpdateJob/{trigger}", (string trigger, string body) => Upsert(trigger, body, add: false));
-        g.MapGet("/StartJob/{trigger}/{job}", (string trigger, string job) => SetOne(trigger, job, CronStatus.RUNNING, "started"));
-        g.MapGet("/StopJob/{trigger}/{job}", (string trigger, string job) => SetOne(trigger, job, CronStatus.STOPPED, "stopped"));
-        g.MapGet("/StopJobImmediately/{trigger}/{job}", (string trigger, string job) => SetOne(trigger, job, CronStatus.STOPPED, "stopped immediately"));
-        g.MapGet("/StartAllJob/{trigger}", (string trigger) => SetAll(trigger, CronStatus.RUNNING, "started"));
-        g.MapGet("/StopAllJob/{trigger}", (string trigger) => SetAll(trigger, CronStatus.STOPPED, "stopped"));
-        g.MapGet("/StopAllJobImmediately/{trigger}", (string trigger) => SetAll(trigger, CronStatus.STOPPED, "stopped immediately"));
+        g.MapGet("/StartJob/{trigger}/{job}", (string trigger, string job) => Set(trigger, job, "RUNNING"));
+        g.MapGet("/StopJob/{trigger}/{job}", (string trigger, string job) => Set(trigger, job, "STOPPED"));
+        g.MapGet("/StopJobImmediately/{trigger}/{job}", (string trigger, string job) => Set(trigger, job, "STOPPED"));
+        g.MapGet("/StartAllJob/{trigger}", (string trigger) => Set(trigger, null, "RUNNING"));
+        g.MapGet("/StopAllJob/{trigger}", (string trigger) => Set(trigger, null, "STOPPED"));
+        g.MapGet("/StopAllJobImmediately/{trigger}", (string trigger) => Set(trigger, null, "STOPPED"));
         g.MapGet("/RemoveJob/{trigger}/{job}", (string trigger, string job) =>
         {
-            lock (Gate)
-            {
-                var jobs = JobsOf(trigger);
-                if (!jobs.Remove(job, out var removed)) return NotFound(trigger, job);
-                return Results.Json(new { Message = $"Job '{job}' removed.", Trigger = trigger, Jobs = new[] { removed } });
-            }
+            lock (Gate) return JobsOf(trigger).Remove(job, out var removed) ? Results.Json(new { Message = $"Job '{job}' removed.", Jobs = new[] { removed } }) : NotFound(trigger, job);
         });
         g.MapGet("/State/{trigger}", (string trigger) =>
         {
             lock (Gate)
             {
                 var jobs = JobsOf(trigger).Values;
-                return Results.Json(new
-                {
-                    Trigger = trigger,
-                    IsRunning = jobs.Any(j => j.Status == CronStatus.RUNNING),
-                    JobCount = jobs.Count,
-                    Jobs = jobs.ToDictionary(j => j.JobName, j => j.State),
-                });
+                return Results.Json(new { Trigger = trigger, IsRunning = jobs.Any(j => j.State == "RUNNING"), JobCount = jobs.Count, Jobs = jobs.ToDictionary(j => j.JobName, j => j.State) });
             }
         });
         g.MapGet("/GetAllJobs/{trigger}", (string trigger) =>
@@ -75,46 +59,36 @@ static class WorkerStub
 
     static IResult NotFound(string trigger, string job) => Stub.Error(404, $"Job '{job}' not found on trigger '{trigger}'.");
 
-    /// <summary>The Body query is the job as JSON; its name is read from JobName (or Name), any casing.</summary>
+    /// <summary>The Body query is the job as JSON; its name is read from JobName, any casing.</summary>
     static IResult Upsert(string trigger, string body, bool add)
     {
         JsonObject def;
         try { def = JsonNode.Parse(body ?? "", new JsonNodeOptions { PropertyNameCaseInsensitive = true }) as JsonObject; }
         catch (System.Text.Json.JsonException) { def = null; }
-        if (def == null) return Stub.Error(400, "Body query must be a JSON object.");
-        var name = Stub.Text(def["JobName"] ?? def["Name"]);
-        if (string.IsNullOrWhiteSpace(name)) return Stub.Error(400, "Job JSON needs a JobName (or Name).");
+        var name = def == null ? null : Stub.Text(def["JobName"]);
+        if (string.IsNullOrWhiteSpace(name)) return Stub.Error(400, "Body query must be a JSON object with a JobName.");
         lock (Gate)
         {
             var jobs = JobsOf(trigger);
             var exists = jobs.TryGetValue(name, out var job);
             if (add && exists) return Stub.Error(409, $"Job '{name}' already exists on trigger '{trigger}'.");
             if (!add && !exists) return NotFound(trigger, name);
-            var now = DateTime.UtcNow;
-            job ??= jobs[name] = new Job { JobName = name, Status = CronStatus.WAITING, AddedAt = now };
+            job ??= jobs[name] = new Job { JobName = name, State = "WAITING" };
             job.Definition = def;
-            job.UpdatedAt = now;
-            return Results.Json(new { Message = $"Job '{name}' {(add ? "added" : "updated")}.", Trigger = trigger, Jobs = new[] { job } });
+            return Results.Json(new { Message = $"Job '{name}' {(add ? "added" : "updated")}.", Jobs = new[] { job } });
         }
     }
 
-    static IResult SetOne(string trigger, string name, CronStatus status, string verb)
+    /// <summary>Sets the state of one job, or of every job of the trigger when name is null.</summary>
+    static IResult Set(string trigger, string name, string state)
     {
         lock (Gate)
         {
-            if (!JobsOf(trigger).TryGetValue(name, out var job)) return NotFound(trigger, name);
-            job.Status = status;
-            return Results.Json(new { Message = $"Job '{name}' {verb}.", Trigger = trigger, Jobs = new[] { job } });
-        }
-    }
-
-    static IResult SetAll(string trigger, CronStatus status, string verb)
-    {
-        lock (Gate)
-        {
-            var jobs = JobsOf(trigger).Values.ToList();
-            foreach (var job in jobs) job.Status = status;
-            return Results.Json(new { Message = $"{jobs.Count} job(s) {verb}.", Trigger = trigger, Jobs = jobs });
+            var jobs = JobsOf(trigger);
+            if (name != null && !jobs.ContainsKey(name)) return NotFound(trigger, name);
+            var chosen = name == null ? jobs.Values.ToList() : new List<Job> { jobs[name] };
+            foreach (var job in chosen) job.State = state;
+            return Results.Json(new { Message = $"{chosen.Count} job(s) set to {state}.", Jobs = chosen });
         }
     }
 }

@@ -1,8 +1,8 @@
 // Sample source plug-in used by the scripts and tests, standing in for the real plug-ins that can't be had
-// here. The source class: found by [SourceType("Sample", ...)], built by SourceOperation.GetInstanceOfType
-// with every constructor argument resolved from the program's ROOT provider (so only singletons are taken:
-// ApiConfig, IServiceScopeFactory, and the plug-in's own SampleSourceSetting); database work opens its own
-// scope per call.
+// here. The source class: found by [SourceType("SampleSource", ...)] (the key NormalizeToKey makes of "Sample
+// Source"), built by SourceOperation.GetInstanceOfType with every constructor argument resolved from the program's
+// ROOT provider (so only singletons are taken: ApiConfig, IServiceScopeFactory, and the plug-in's own
+// SampleSourceSetting); database work opens its own scope per call.
 
 using LorlaNor.Abstract.Entities.Sample;
 using LorlaNor.Abstract.Shared;
@@ -18,7 +18,7 @@ namespace LorlaNor.Source.Sample
     [SourceType(SampleSource.Key, SampleSource.Name)]
     public class SampleSource : IAbstract
     {
-        public const string Key = "Sample";
+        public const string Key = "SampleSource";
         public const string Name = "Sample Source";
         /// <summary>How many rows "Sample Sources" returns when the setting is missing or not positive.</summary>
         public const int DefaultPageSize = 50;

@@ -1,6 +1,6 @@
 // Sample source plug-in used by the scripts and tests, standing in for the real plug-ins that can't be had
 // here. Its event consumer: registered scoped by AddGeneralServices and called by EventPublisher for a
-// source whose type is "Sample" (this assembly holds the [SourceType("Sample", ...)] class).
+// source whose type is "SampleSource" or "Sample Source" (this assembly holds the [SourceType("SampleSource", ...)] class).
 
 using LorlaNor.Abstract.Entities.Sample;
 using LorlaNor.Core.Events;

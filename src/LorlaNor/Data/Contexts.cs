@@ -16,12 +16,6 @@ namespace LorlaNor.Data
     /// <summary>The program's PostgreSQL database.</summary>
     public class InternalContextBase : ApiContextBase
     {
-        static InternalContextBase()
-        {
-            // Local times (DateTime.Now) are stored as they are, in "timestamp without time zone".
-            AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
-        }
-
         public InternalContextBase(DbContextOptions<InternalContextBase> options) : base(options)
         {
         }
