@@ -226,6 +226,7 @@ public sealed class MappingTreeOrchestrator : IMappingTreeOrchestrator
             foreach (var orphan in OrderByDepthDescending(stale, stale))
             {
               if (!testMode) await _mappingDb.Delete(orphan);
+              MappingEngine.InvalidateScriptCache(orphan.ProjectMappingID);
               result.Deleted.Add(new Mapp.MappingOrchestrationItem
               {
                 ProjectMappingID = orphan.ProjectMappingID,
@@ -286,6 +287,7 @@ public sealed class MappingTreeOrchestrator : IMappingTreeOrchestrator
           foreach (var orphan in OrderByDepthDescending(orphans, existing))
           {
             if (!testMode) await _mappingDb.Delete(orphan);
+            MappingEngine.InvalidateScriptCache(orphan.ProjectMappingID);
             result.Deleted.Add(new Mapp.MappingOrchestrationItem
             {
               ProjectMappingID = orphan.ProjectMappingID,
@@ -355,6 +357,7 @@ public sealed class MappingTreeOrchestrator : IMappingTreeOrchestrator
       if (changed)
       {
         if (!testMode) await _mappingDb.Update(matched);
+        MappingEngine.InvalidateScriptCache(matched.ProjectMappingID);
         result.Updated.Add(new Mapp.MappingOrchestrationItem
         {
           ProjectMappingID = matched.ProjectMappingID,

@@ -43,7 +43,12 @@ public class MappingTreeTests
             """));
 
         await _fixture.Sql("""UPDATE "ProjectMappings" SET "Description" = 'edited' WHERE "ProjectID" = 61 AND "MappingKey" = 'SampleProduct'""");
+        var scripts = (System.Collections.IDictionary)typeof(LorlaNor.Services.Misc.MappingEngine)
+            .GetField("_scriptCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null);
+        var cachedKey = $"{await _fixture.Scalar("""SELECT "ProjectMappingID" FROM "ProjectMappings" WHERE "ProjectID" = 61 AND "MappingKey" = 'SampleProduct'""")}_cached";
+        scripts[cachedKey] = null;
         var second = await orchestrator.RunAsync(allowDelete: true, projectId: 61);
+        Assert.False(scripts.Contains(cachedKey));
         Assert.Equal("SampleProduct", Assert.Single(second.Updated).MappingKey);
         Assert.Equal(1, second.UnchangedCount);
         Assert.Equal("Old", Assert.Single(second.Deleted).MappingKey);
