@@ -54,15 +54,9 @@ namespace LorlaNor.Core.TypeFinder
             return result;
         }
 
-        private static bool IsAssignable(Type assignTypeFrom, Type type)
-        {
-            if (!assignTypeFrom.IsGenericTypeDefinition)
-                return assignTypeFrom.IsAssignableFrom(type);
-
-            return type.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == assignTypeFrom)
-                   || Enumerable.Range(0, 32).Select(_ => type = type?.BaseType)
-                       .Any(b => b != null && b.IsGenericType && b.GetGenericTypeDefinition() == assignTypeFrom);
-        }
+        private static bool IsAssignable(Type assignTypeFrom, Type type) => assignTypeFrom.IsGenericTypeDefinition
+            ? type.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == assignTypeFrom)
+            : assignTypeFrom.IsAssignableFrom(type);
 
         private static List<Assembly> LoadAssemblies(string sourcePath)
         {
