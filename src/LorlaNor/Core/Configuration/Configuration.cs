@@ -39,14 +39,12 @@ namespace LorlaNor.Core.Configuration
     /// <summary>Every value of one settings class that could not be parsed.</summary>
     public class SystemSettingBindException : Exception
     {
-        public string SettingTypeName { get; }
         public IReadOnlyList<SystemSettingBindFailure> Failures { get; }
 
         public SystemSettingBindException(string settingTypeName, List<SystemSettingBindFailure> failures)
             : base($"{settingTypeName}: {failures.Count} setting value(s) could not be read: " +
                    string.Join("; ", failures.Select(f => $"{f.PropertyName}='{f.RawValue}' ({f.Error.Message})")))
         {
-            SettingTypeName = settingTypeName;
             Failures = failures;
         }
     }
