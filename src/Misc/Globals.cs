@@ -23,6 +23,10 @@ public class Globals<T, Target>
     /// </summary>
     public T items;
     public Target targets;
+    /// <summary>
+    /// The mapping script adds each target with the index of the source row it was mapped from, for the child mappings.
+    /// </summary>
+    public List<(int Row, object Target)> _mapped = [];
 }
 
 
@@ -36,5 +40,6 @@ public class Globals<T, Target, Textra>
     /// </summary>
     public T items;
     public Target targets;
+    public List<(int Row, object Target)> _mapped = [];
     public Textra extra;
 }

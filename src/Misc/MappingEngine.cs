@@ -100,6 +100,7 @@ namespace LorlaNor.Services.Misc
 
                     sb.AppendLine();
                     sb.AppendLine($"    if (_i >= {targetListVar}.Count) {targetListVar}.Add({targetAlias});");
+                    sb.AppendLine($"    _mapped.Add((_i, {targetAlias}));");
                     sb.AppendLine("}");
                     sb.AppendLine($"return {targetListVar};");
 
@@ -148,7 +149,7 @@ var {targetListVar} = targets;
             }
 
             if (tree.Children.Any() && !collector.IsFailed(tree.Mapping.ProjectMappingID))
-                await this.ProcessChildMappings(tree.Mapping, tree.Children, source, target, collector);
+                await this.ProcessChildMappings(tree.Mapping, tree.Children, source, target, globals._mapped, collector);
 
             if (collector.HasErrors)
                 throw new MappingException(collector);
@@ -247,6 +248,7 @@ var {targetListVar} = targets;
 
                     sb.AppendLine();
                     sb.AppendLine($"    if (_i >= {targetListVar}.Count) {targetListVar}.Add({targetAlias});");
+                    sb.AppendLine($"    _mapped.Add((_i, {targetAlias}));");
                     sb.AppendLine("}");
                     sb.AppendLine($"return {targetListVar};");
 
@@ -300,7 +302,7 @@ var {parentVar} = extra;
             }
 
             if (node.Children.Any())
-                await this.ProcessChildMappings(node.Mapping, node.Children, source, target, collector);
+                await this.ProcessChildMappings(node.Mapping, node.Children, source, target, globals._mapped, collector);
 
             return target;
         }
@@ -394,7 +396,7 @@ var {parentVar} = extra;
         }
 
         private async Task ProcessChildMappings<TSource, TTarget>(ProjectMapping parentMapping, List<MappingNode> childNodes,
-            TSource source, TTarget target, MappingErrorCollector collector)
+            TSource source, TTarget target, List<(int Row, object Target)> mapped, MappingErrorCollector collector)
         {
             var sourceList = source as IList;
             var targetList = target as IList;
@@ -405,9 +407,10 @@ var {parentVar} = extra;
 
             if (!childNodes.Any()) return;
 
-            for (int i = 0; i < sourceList.Count && i < targetList.Count; i++)
+            // Her hedef, script'te kendisinin eşlendiği kaynak satırla eşleşir (Condition'ın atladığı satırlar hedefsizdir)
+            foreach (var (i, targetItem) in mapped)
             {
-                await this.ProcessChildMappingsForItem(parentMapping, childNodes, sourceList[i], targetList[i], targetType, collector, i);
+                await this.ProcessChildMappingsForItem(parentMapping, childNodes, sourceList[i], targetItem, targetType, collector, i);
             }
         }
 

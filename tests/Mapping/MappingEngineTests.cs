@@ -8,10 +8,10 @@ using Xunit;
 namespace LorlaNor.Tests.Mapping;
 
 public class Order { public int No { get; set; } public decimal Amount { get; set; } public List<Line> Lines { get; set; } public Address Address { get; set; } }
-public class Line { public string Sku { get; set; } public int Qty { get; set; } }
+public class Line { public string Sku { get; set; } public int Qty { get; set; } public Address Origin { get; set; } }
 public class Address { public string City { get; set; } }
 public class OrderDoc { public string Code { get; set; } public string Channel { get; set; } public decimal Total { get; set; } public int Priority { get; set; } public List<LineDoc> Lines { get; set; } public AddressDoc Ship { get; set; } public List<NoteDoc> Notes { get; set; } }
-public class LineDoc { public string Sku { get; set; } public int Qty { get; set; } }
+public class LineDoc { public string Sku { get; set; } public int Qty { get; set; } public AddressDoc Origin { get; set; } }
 public class AddressDoc { public string City { get; set; } }
 public class NoteDoc { public string Text { get; set; } public int Kind { get; set; } }
 
@@ -70,6 +70,29 @@ public class MappingEngineTests
         Assert.Equal("Izmir/2", docs[1].Ship.City);
         Assert.Equal(("first 2", 1), (docs[1].Notes.Single().Text, docs[1].Notes.Single().Kind));
         Assert.Equal("Izmir/1", docs[0].Ship.City);
+    }
+
+    [Fact]
+    public async Task Children_come_from_the_row_their_target_was_mapped_from_when_a_condition_drops_one()
+    {
+        var root = await Add(new() { Description = "m-dropped", SourceAlias = "o", TargetAlias = "d", Condition = "o.No != 2" }, ("Code", "\"O-\" + o.No", 0, null));
+        var lines = await Add(new() { ParentMappingID = root, MappingMode = "List", ParentFieldName = "Lines", SourceFieldName = "Lines", SourceAlias = "l", TargetAlias = "ld", Condition = "l.Qty > 0" },
+            ("Sku", "l.Sku", 0, null));
+        await Add(new() { ParentMappingID = lines, MappingMode = "Object", ParentFieldName = "Origin", SourceFieldName = "Origin", SourceAlias = "a", TargetAlias = "ad" },
+            ("City", "a.City", 0, null));
+        var orders = new List<Order>
+        {
+            new() { No = 1, Lines = [new() { Sku = "a", Qty = 0, Origin = new() { City = "Ankara" } }, new() { Sku = "b", Qty = 1, Origin = new() { City = "Bursa" } }] },
+            new() { No = 2, Lines = [new() { Sku = "c", Qty = 1, Origin = new() { City = "Corum" } }] },
+            new() { No = 3, Lines = [] }
+        };
+        using var scope = _fixture.App.Services.CreateScope();
+
+        var docs = await scope.ServiceProvider.GetRequiredService<IMappingEngine>().MapAndFill("m-dropped", orders, new List<OrderDoc>());
+
+        Assert.Equal(new[] { "O-1", "O-3" }, docs.Select(d => d.Code));
+        Assert.Equal(("b", "Bursa"), (docs[0].Lines.Single().Sku, docs[0].Lines.Single().Origin.City));
+        Assert.Empty(docs[1].Lines);
     }
 
     [Fact]
