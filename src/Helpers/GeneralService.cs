@@ -68,7 +68,7 @@ public class GeneralService : IGeneralService
         using var scope = _serviceProvider.CreateScope();
         var context = DbHelper.GetContext(scope, typeof(GeneralTable).Namespace);
         // Returns null when nothing matches.
-        return await context.Set<GeneralTable>().AsNoTracking().FirstOrDefaultAsync(expression);
+        return await context.Set<GeneralTable>().AsNoTracking().FirstOrDefaultAsync(expression ?? (_ => true));
     }
 
     public async Task<List<GeneralTable>> GetFilter(Expression<Func<GeneralTable, bool>> expression, int page, int limit)

@@ -360,7 +360,7 @@ namespace LorlaNor.Services.Misc
                 for (int batchIndex = 0; batchIndex < batchCount; batchIndex++)
                 {
                     var batch = listFilteredWithMongoUniqueID.Skip(batchIndex * 1000).Take(1000).ToList();
-                    await _mongoRepository.BulkUpsertDocumentsAsync(targetCollectionName, batch, x => new { x.BusinessKey });
+                    await _mongoRepository.BulkUpsertDocumentsAsync(targetCollectionName, batch, x => new { x.BusinessKey, x.SourceProjectMethodBindingId });
 
                     var sourceQueues = new List<SourceQueue>();
                     foreach (var q in batch)
@@ -420,7 +420,7 @@ namespace LorlaNor.Services.Misc
                 for (int i = 0; i < (unchangedItems.Count + 999) / 1000; i++)
                 {
                     var chunk = unchangedItems.Skip(i * 1000).Take(1000).ToList();
-                    await _mongoRepository.BulkUpsertDocumentsAsync(unchangedCollectionName, chunk, x => new { x.BusinessKey });
+                    await _mongoRepository.BulkUpsertDocumentsAsync(unchangedCollectionName, chunk, x => new { x.BusinessKey, x.SourceProjectMethodBindingId });
                 }
             }
 

@@ -7,6 +7,7 @@ using System.Reflection;
 using LorlaNor.Core;
 using LorlaNor.Core.Infrastructure;
 using EntityModel.Internal;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace LorlaNor.Services.SourceOperations
 {
@@ -19,7 +20,8 @@ namespace LorlaNor.Services.SourceOperations
 
         public static List<T> SetToConditions<T>(this List<T> items, int? projectMethodId = null)
         {
-            var erpConditionRepo = EngineContext.Current.Resolve<IQueryRepository<ErpCondition>>();
+            using var scope = EngineContext.Current.Resolve<IServiceScopeFactory>().CreateScope();
+            var erpConditionRepo = scope.ServiceProvider.GetRequiredService<IQueryRepository<ErpCondition>>();
             foreach (var item in items)
             {
                 // Builds a fresh filter per item, so each item runs its own query against the

@@ -60,6 +60,7 @@ public class DataJobTests : IDisposable
             Assert.Equal(1, await svc.AddData(new GeneralTable { Name = tag + i }));
 
         Assert.True(await svc.Any(x => x.Name.StartsWith(tag)));
+        Assert.NotNull(await svc.First());
         Assert.Equal(3, await svc.Count(x => x.Name.StartsWith(tag)));
         Assert.Equal(3, (await svc.All(x => x.Name.StartsWith(tag))).Count);
         Assert.Single(await svc.GetFilter(x => x.Name.StartsWith(tag), 2, 2));

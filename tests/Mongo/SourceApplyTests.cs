@@ -28,11 +28,14 @@ public class SourceApplyTests
     public SourceApplyTests(AppFixture fixture) => _fixture = fixture;
 
     /// <summary>Applies items "key=hash" for the binding, then returns its queue ("key:Op") and stored documents ("key=hash note txn").</summary>
-    private async Task<(List<string> Queue, List<string> Docs)> Apply(int binding, string txn, params string[] items)
+    private Task<(List<string> Queue, List<string> Docs)> Apply(int binding, string txn, params string[] items) => Apply(binding, binding, txn, items);
+
+    /// <summary>The same, with the keys made from another binding's number.</summary>
+    private async Task<(List<string> Queue, List<string> Docs)> Apply(int binding, int keyOf, string txn, string[] items)
     {
         await (_conditions ??= _fixture.Sql("""INSERT INTO "ErpConditions" ("ProjectMethodID","FieldKey","FieldValue","Installment") VALUES (7070,'Note','pm','3'),(7071,'Note','other',NULL)"""));
         using var scope = _fixture.App.Services.CreateScope();
-        var list = items.Select(i => new MgItem { BusinessKey = $"{binding}{i[0]}", Hash = i[2..], SourceProjectMethodBindingId = binding, Installment = "3" }).ToList();
+        var list = items.Select(i => new MgItem { BusinessKey = $"{keyOf}{i[0]}", Hash = i[2..], SourceProjectMethodBindingId = binding, Installment = "3" }).ToList();
         await scope.ServiceProvider.GetRequiredService<ISourceHelper>().ApplySourceToMongoAsync(binding, 7070, txn, txn != null,
             MongoEntityTypeEnum.Order, QueueContextType.Normal, null, null, sourceData: list);
         var queue = scope.ServiceProvider.GetRequiredService<IQueryRepository<SourceQueue>>().Table
@@ -52,6 +55,18 @@ public class SourceApplyTests
         (queue, docs) = await Apply(Bind, null, "a=1", "b=2", "c=1");
         Assert.Equal(["a:Insert", "b:Insert", "c:Insert", "b:Update"], queue);
         Assert.Equal(["a=1 pm", "b=2 pm", "c=1 pm"], docs);
+    }
+
+    [Fact]
+    public async Task Bindings_that_share_a_business_key_keep_a_document_each()
+    {
+        int x = Bind + 4, y = Bind + 5;
+        await Apply(x, null, "p=1");
+        Assert.Equal(["p=2 pm"], (await Apply(y, x, null, ["p=2"])).Docs);
+
+        var (queue, docs) = await Apply(x, null, "p=1");
+        Assert.Equal(["p:Insert"], queue);
+        Assert.Equal(["p=1 pm"], docs);
     }
 
     [Fact]
