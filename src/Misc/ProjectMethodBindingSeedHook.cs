@@ -12,6 +12,7 @@ namespace LorlaNor.Services.Misc;
 /// </summary>
 public sealed class ProjectMethodBindingSeedHook : IMigrationPostApplyHook
 {
+    private readonly IRepository<ProjectMethodBinding> _bindingRepository;
     private readonly IRepository<ProjectMethodGroupDetail> _groupDetailRepository;
     private readonly IRepository<ProjectMethodGroupDetailBinding> _groupDetailBindingRepository;
 
@@ -22,9 +23,11 @@ public sealed class ProjectMethodBindingSeedHook : IMigrationPostApplyHook
         new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "INSERT" };
 
     public ProjectMethodBindingSeedHook(
+        IRepository<ProjectMethodBinding> bindingRepository,
         IRepository<ProjectMethodGroupDetail> groupDetailRepository,
         IRepository<ProjectMethodGroupDetailBinding> groupDetailBindingRepository)
     {
+        _bindingRepository = bindingRepository;
         _groupDetailRepository = groupDetailRepository;
         _groupDetailBindingRepository = groupDetailBindingRepository;
     }
@@ -35,22 +38,23 @@ public sealed class ProjectMethodBindingSeedHook : IMigrationPostApplyHook
     {
         // IDs that cannot be resolved throw rather than skip, so the seeding failure surfaces to
         // the caller.
-        if (!TryResolveIds(item, out var projectMethodId, out var projectMethodBindingId))
+        if (!TryResolveIds(item, out var projectMethodId, out var globalId)
+            || await _bindingRepository.First(x => x.GlobalID == globalId, true) is not { } binding)
             throw new InvalidOperationException($"ProjectMethodBinding ID'leri çözülemedi: KeyValue={item.KeyValue}");
 
         await ProjectMethodGroupDetailBindingSeeder.SeedBindingForExistingDetailsAsync(
             _groupDetailRepository, _groupDetailBindingRepository,
-            projectMethodId, projectMethodBindingId);
+            projectMethodId, binding.ProjectMethodBindingID);
     }
 
     /// <summary>
-    /// ProjectMethodID must be in the captured values; the binding ID comes from them first and
-    /// falls back to the row's KeyValue.
+    /// ProjectMethodID must be in the captured values. The insert never writes the primary key, so
+    /// the binding ID is the local one, read back by the row's key: its GlobalID, the KeyValue.
     /// </summary>
-    private static bool TryResolveIds(PendingStateResponseItem item, out int projectMethodId, out int projectMethodBindingId)
+    private static bool TryResolveIds(PendingStateResponseItem item, out int projectMethodId, out Guid globalId)
     {
         projectMethodId = 0;
-        projectMethodBindingId = 0;
+        globalId = Guid.Empty;
         if (item.CurrentValuesRaw is null) return false;
 
         var pmToken = item.CurrentValuesRaw["ProjectMethodID"];
@@ -58,9 +62,6 @@ public sealed class ProjectMethodBindingSeedHook : IMigrationPostApplyHook
         // string.
         if (pmToken is null || !int.TryParse(pmToken.ToString(), out projectMethodId)) return false;
 
-        var pmbToken = item.CurrentValuesRaw["ProjectMethodBindingID"];
-        if (pmbToken is not null && int.TryParse(pmbToken.ToString(), out projectMethodBindingId)) return true;
-
-        return int.TryParse(item.KeyValue, out projectMethodBindingId);
+        return Guid.TryParse(item.KeyValue, out globalId);
     }
 }

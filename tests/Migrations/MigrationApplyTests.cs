@@ -21,7 +21,7 @@ public class MigrationApplyTests : IAsyncLifetime
         (await Stub.DeleteAsync("_stub/pending")).EnsureSuccessStatusCode();
         await _fixture.Sql("""
             DROP TABLE IF EXISTS "MigChild", "MigParent";
-            CREATE TABLE "MigParent"("MigParentID" serial PRIMARY KEY, "GlobalID" uuid UNIQUE, "Name" text);
+            CREATE TABLE "MigParent"("MigParentID" serial PRIMARY KEY, "GlobalID" uuid UNIQUE, "Name" text, "Sizes" int[]);
             CREATE TABLE "MigChild"("MigChildID" serial PRIMARY KEY, "GlobalID" uuid UNIQUE,
                 "MigParentID" int REFERENCES "MigParent", "Title" text);
             """);
@@ -63,7 +63,8 @@ public class MigrationApplyTests : IAsyncLifetime
             """));
         Assert.Equal(0L, await _fixture.Scalar($"""SELECT count(*) FROM "MigParent" WHERE "GlobalID" = '{old}'"""));
         Assert.Equal(false, await _fixture.Scalar($"""
-            SELECT "Status" FROM "ProjectMethodGroupDetailBindings" WHERE "ProjectMethodGroupDetailID" = {detail} AND "ProjectMethodBindingID" = 9001
+            SELECT d."Status" FROM "ProjectMethodGroupDetailBindings" d JOIN "ProjectMethodBinding" b USING ("ProjectMethodBindingID")
+            WHERE d."ProjectMethodGroupDetailID" = {detail} AND b."GlobalID" = '{b}' AND b."ProjectMethodBindingID" <> 9001
             """));
         var applied = await Stub.GetStringAsync("_stub/applied");
         var held = await Stub.GetStringAsync("_stub/pending");
@@ -114,16 +115,26 @@ public class MigrationApplyTests : IAsyncLifetime
             INSERT INTO "ProjectMethodGroupDetails"("ProjectMethodID") VALUES (5502) RETURNING "ProjectMethodGroupDetailID"
             """);
 
-        await Run(("INSERT", "ProjectMethodBinding", bad, new { GlobalID = bad, ProjectMethodID = 5502, IntegrationMethodID = 1 }, 1),
-            ("INSERT", "ProjectMethodBinding", good,
-                new { GlobalID = good, ProjectMethodID = 5502, IntegrationMethodID = 1, ProjectMethodBindingID = 9002 }, 2));
+        // The bad row's values carry another GlobalID than its key, so the hook finds no binding by the key.
+        await Run(("INSERT", "ProjectMethodBinding", bad, new { GlobalID = Guid.NewGuid(), ProjectMethodID = 5502, IntegrationMethodID = 1 }, 1),
+            ("INSERT", "ProjectMethodBinding", good, new { GlobalID = good, ProjectMethodID = 5502, IntegrationMethodID = 1 }, 2));
 
-        Assert.Equal(1L, await _fixture.Scalar($"""
-            SELECT count(*) FROM "ProjectMethodGroupDetailBindings" WHERE "ProjectMethodGroupDetailID" = {detail} AND "ProjectMethodBindingID" = 9002
+        Assert.Equal(good, await _fixture.Scalar($"""
+            SELECT b."GlobalID" FROM "ProjectMethodGroupDetailBindings" d JOIN "ProjectMethodBinding" b USING ("ProjectMethodBindingID")
+            WHERE d."ProjectMethodGroupDetailID" = {detail}
             """));
         var applied = await Stub.GetStringAsync("_stub/applied");
         Assert.Contains(bad.ToString(), applied);
         Assert.Contains(good.ToString(), applied);
+    }
+
+    [Fact]
+    public async Task A_column_whose_type_takes_no_json_text_is_left_out_and_the_rest_of_the_row_applies()
+    {
+        Guid p = Guid.NewGuid();
+        await Run(("INSERT", "MigParent", p, new { GlobalID = p, Name = "n", Sizes = new[] { 1, 2 } }, 1));
+
+        Assert.Equal("n", await _fixture.Scalar($"""SELECT "Name" || coalesce("Sizes"::text, '') FROM "MigParent" WHERE "GlobalID" = '{p}'"""));
     }
 
     [Fact]

@@ -76,8 +76,7 @@ namespace LorlaNor.Core.Infrastructure.Migrations
             ["bool"] = "::boolean", ["uuid"] = "::uuid", ["json"] = "::json", ["jsonb"] = "::jsonb",
             ["text"] = "::text", ["varchar"] = "::varchar", ["bpchar"] = "::bpchar",
             ["date"] = "::date", ["time"] = "::time", ["timestamp"] = "::timestamp", ["timestamptz"] = "::timestamptz",
-            ["bytea"] = "::bytea",
-            ["_int4"] = "::integer[]", ["_int8"] = "::bigint[]", ["_text"] = "::text[]", ["_timestamp"] = "::timestamp[]"
+            ["bytea"] = "::bytea"
         };
 
         /// <summary>The cast to append after a text parameter for a column's udt_name; null when not supported.</summary>
