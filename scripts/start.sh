@@ -7,4 +7,7 @@ root=$(cd "$(dirname "$0")/.." && pwd)
 mkdir -p "$root/run/sources" "$root/run/temp"
 dotnet build -v q -nologo "$root/stubs/SamplePlugin" -o "$root/run/sources/Sample" >/dev/null
 export ApiConfig__SourcePath="$root/run/sources" ApiConfig__TempPath="$root/run/temp"
-exec dotnet run --project "$root/src" "$@"
+# The program stops itself cleanly to be started again (an ApiKey was written, or none came within five minutes):
+# start it again after each clean stop. A failed start (non-zero exit) ends the script with its code, Ctrl+C too.
+trap exit INT TERM
+while :; do dotnet run --project "$root/src" "$@" || exit; done

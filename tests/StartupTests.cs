@@ -63,29 +63,13 @@ public class StartupTests
     }
 
     [Fact]
-    public async Task Without_a_key_the_program_runs_restricted_and_with_one_the_refused_key_stops_it()
+    public async Task The_start_script_runs_restricted_restarts_when_a_key_is_written_and_ends_when_the_key_is_refused()
     {
         var database = AppFixture.Database + "_key";
         await AppFixture.RecreateDatabaseAsync(database);
-
-        var restricted = await RunProgram(database, untilHealthy: true);
-        Assert.True(restricted.Contains("General / ApiKey ayarı bulunamadı"), restricted);
-
-        await using (var connection = new Npgsql.NpgsqlConnection(AppFixture.ConnectionString(database)))
-        {
-            await connection.OpenAsync();
-            await new Npgsql.NpgsqlCommand("""INSERT INTO "Settings" ("GroupKey", "Key", "Value") VALUES ('General', 'ApiKey', 'any-key')""", connection).ExecuteNonQueryAsync();
-        }
-
-        var refused = await RunProgram(database, untilHealthy: false);
-        Assert.Contains("Error retrieving container information.", refused);
-    }
-
-    private static async Task<string> RunProgram(string database, bool untilHealthy)
-    {
         var url = AppFixture.Url[..^1] + "1";
         var args = AppFixture.Args(database).Select(a => a.Replace(AppFixture.Url, url));
-        var start = new ProcessStartInfo("dotnet", new[] { Path.Combine(AppFixture.Root, "src", "bin", "Debug", "net10.0", "LorlaNor.Services.dll") }.Concat(args))
+        var start = new ProcessStartInfo("bash", new[] { Path.Combine(AppFixture.Root, "scripts", "start.sh"), "--" }.Concat(args))
         {
             RedirectStandardOutput = true,
             RedirectStandardError = true
@@ -96,19 +80,30 @@ public class StartupTests
         process.ErrorDataReceived += (_, e) => { lock (output) output.AppendLine(e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
+        string Output() { lock (output) return output.ToString(); }
 
         using var client = new HttpClient();
-        for (var i = 0; i < 60 && !process.HasExited; i++)
+        for (var i = 0; i < 240 && !process.HasExited; i++)
         {
             await Task.Delay(500);
-            if (untilHealthy && (await Try(() => client.GetAsync(url + "/health")))?.IsSuccessStatusCode == true)
+            if ((await Try(() => client.GetAsync(url + "/health")))?.IsSuccessStatusCode == true)
                 break;
         }
+        Assert.True(Output().Contains("General / ApiKey ayarı bulunamadı"), Output());
 
-        if (!process.HasExited)
-            process.Kill(true);
-        await process.WaitForExitAsync();
-        lock (output) return output.ToString();
+        await using (var connection = new Npgsql.NpgsqlConnection(AppFixture.ConnectionString(database)))
+        {
+            await connection.OpenAsync();
+            await new Npgsql.NpgsqlCommand("""INSERT INTO "Settings" ("GroupKey", "Key", "Value") VALUES ('General', 'ApiKey', 'any-key')""", connection).ExecuteNonQueryAsync();
+        }
+
+        // The key is polled once a minute; the clean stop is followed by a start that the refused key fails.
+        using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(4));
+        try { await process.WaitForExitAsync(timeout.Token); }
+        finally { if (!process.HasExited) process.Kill(true); }
+        Assert.NotEqual(0, process.ExitCode);
+        Assert.Contains("ApiKey veritabanında tespit edildi", Output());
+        Assert.Contains("Error retrieving container information.", Output());
     }
 
     private static async Task<HttpResponseMessage> Try(Func<Task<HttpResponseMessage>> call)
