@@ -108,9 +108,9 @@ namespace LorlaNor.Services.SourceOperations
                     binExpr = binaryExpression;
                 }
             }
-            // If no criterion was added, binExpr stays null and Lambda throws.
+            // An item that offers no criterion matches no condition.
             Expression<Func<ErpCondition, bool>> lambdaExpr = Expression.Lambda<Func<ErpCondition, bool>>(
-                binExpr,
+                binExpr ?? Expression.Constant(false),
                 parameters: xParameter
             );
             return lambdaExpr;

@@ -137,7 +137,8 @@ public class SourceOperationTests
         items.SetToConditions(9606);
 
         Assert.Equal(new[] { "A B", " B", "A " }, items.Select(i => $"{i.ErpCode} {i.Note}"));
-        Assert.Throws<ArgumentNullException>(() => new List<ConditionedOrder> { new() { Installment = "0" } }.SetToConditions(9606));
+        var mixed = new List<ConditionedOrder> { new() { Installment = "3" }, new() { Installment = "0", Note = "kept" }, new() { Installment = "3" } }.SetToConditions(9606);
+        Assert.Equal(new[] { "B", "kept", "B" }, mixed.Select(i => i.Note));
         await _fixture.Sql("""UPDATE "ErpConditions" SET "FieldValue" = 'B2' WHERE "ProjectMethodID" = 9606 AND "FieldKey" = 'Note'""");
         var atOnce = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => new List<ConditionedOrder> { new() { Installment = "3" } }.SetToConditions(9606))));
         Assert.All(atOnce, l => Assert.Equal("B2", l[0].Note));
