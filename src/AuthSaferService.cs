@@ -26,15 +26,14 @@ public class AuthSaferService : IAuthSaferService
 
     public async Task<string> GetUsers(string userEnvironment)
     {
-        // The environment name is appended without URL escaping, so characters such as & or #
-        // would change the query.
-        var responseBody = await _httpClient.GetStringAsync($"User/UserEnvironment?EnvironmentName=" + userEnvironment);
+        // The environment name is URL-escaped, so characters such as + & or # reach the server as written.
+        var responseBody = await _httpClient.GetStringAsync($"User/UserEnvironment?EnvironmentName=" + Uri.EscapeDataString(userEnvironment ?? string.Empty));
         return responseBody;
     }
 
     public async Task<string> GetUserWithName(string userName)
     {
-        var responseBody = await _httpClient.GetStringAsync($"User/UserName?UserName=" + userName);
+        var responseBody = await _httpClient.GetStringAsync($"User/UserName?UserName=" + Uri.EscapeDataString(userName ?? string.Empty));
         return responseBody;
     }
 
@@ -108,7 +107,7 @@ public class AuthSaferService : IAuthSaferService
     {
         // Revoke and add use different routes and parameter shapes, though both are POST requests
         // without a body.
-        var request = new HttpRequestMessage(HttpMethod.Post, $"UserEnvironment/{userId}?UserEnvironment=" + userEnvironment);
+        var request = new HttpRequestMessage(HttpMethod.Post, $"UserEnvironment/{userId}?UserEnvironment=" + Uri.EscapeDataString(userEnvironment ?? string.Empty));
         var result = await _httpClient.SendAsync(request);
         if (result.IsSuccessStatusCode)
         {
@@ -120,7 +119,7 @@ public class AuthSaferService : IAuthSaferService
 
     public async Task<string> AddEnvironment(string userId, string userEnvironment)
     {
-        var request = new HttpRequestMessage(HttpMethod.Post, $"User/AddUserEnvironment?UserId={userId}&UserEnvironment=" + userEnvironment);
+        var request = new HttpRequestMessage(HttpMethod.Post, $"User/AddUserEnvironment?UserId={userId}&UserEnvironment=" + Uri.EscapeDataString(userEnvironment ?? string.Empty));
         var result = await _httpClient.SendAsync(request);
         if (result.IsSuccessStatusCode)
         {

@@ -36,12 +36,12 @@ public class ContainerService : IContainerService
 
     public async Task<TRoot> GetEntities<T, TRoot>(string containerUrl, int limit = 1000, int page = 1)
     {
-        PrepareClient(containerUrl);
+        var containerAddress = PrepareClient(containerUrl);
         TRoot responses = default;
         // For example, a License query for page 2 becomes
         // "License?Limit=1000&Page=2&IsMigrate=true".
         var specialFilter = MigrateQueryEntities.Contains(typeof(T).Name) ? "&IsMigrate=true" : "";
-        var response = await _httpClient.GetAsync($"{typeof(T).Name}?Limit={limit}&Page={page}{specialFilter}");
+        var response = await _httpClient.GetAsync(new Uri(containerAddress, $"{typeof(T).Name}?Limit={limit}&Page={page}{specialFilter}"));
 
         // A non-success status yields default(TRoot), which is null for reference types, rather
         // than an exception.
@@ -56,12 +56,12 @@ public class ContainerService : IContainerService
 
     public async Task<TRoot> GetEntitiesWithFilter<T, TRoot>(string containerUrl, string filter, int limit = 1000, int page = 1)
     {
-        PrepareClient(containerUrl);
+        var containerAddress = PrepareClient(containerUrl);
         TRoot responses = default;
         var specialFilter = MigrateQueryEntities.Contains(typeof(T).Name) ? "&IsMigrate=true" : "";
         // The filter is inserted without escaping, so the caller must supply it already
         // URL-encoded.
-        var response = await _httpClient.GetAsync($"{typeof(T).Name}?Limit={limit}&Page={page}&Filters={filter}{specialFilter}");
+        var response = await _httpClient.GetAsync(new Uri(containerAddress, $"{typeof(T).Name}?Limit={limit}&Page={page}&Filters={filter}{specialFilter}"));
 
         if (response.IsSuccessStatusCode)
         {
@@ -74,9 +74,9 @@ public class ContainerService : IContainerService
 
     public async Task<string> GetMigrateValidationSnapshotJson(string containerUrl, bool includeTotalCount = false)
     {
-        PrepareClient(containerUrl);
+        var containerAddress = PrepareClient(containerUrl);
         var flag = includeTotalCount ? "true" : "false";
-        var response = await _httpClient.GetAsync($"SystemMigrate/ValidationSnapshot?include_total_count={flag}");
+        var response = await _httpClient.GetAsync(new Uri(containerAddress, $"SystemMigrate/ValidationSnapshot?include_total_count={flag}"));
         if (!response.IsSuccessStatusCode)
         {
             return null;
@@ -86,16 +86,17 @@ public class ContainerService : IContainerService
     }
 
     /// <summary>
-    /// The base address and token are set only on first use. Later calls with another containerUrl
-    /// still go to the first one.
+    /// Gives the address of the container that containerUrl names, for each call; the token is set
+    /// only on first use.
     /// </summary>
-    private void PrepareClient(string containerUrl)
+    private Uri PrepareClient(string containerUrl)
     {
-        if (_httpClient.BaseAddress == null)
+        if (_httpClient.DefaultRequestHeaders.Authorization == null)
         {
-            _httpClient.BaseAddress = new Uri($"{containerUrl}");
             _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue(
                 "Bearer", _httpContextAccessor.HttpContext.Request.Headers.Authorization.ToString().Replace("Bearer ", ""));
         }
+
+        return new Uri($"{containerUrl}");
     }
 }

@@ -182,6 +182,8 @@ namespace LorlaNor.Services
             catch (Exception ex)
             {
                 Console.WriteLine($"An error occurred in ApplyPendingMigrations: {ex.Message}");
+                // Startup stops rather than running on a database whose migrations did not apply.
+                throw;
             }
         }
 
@@ -396,8 +398,9 @@ namespace LorlaNor.Services
                     // flagged for both ends up copied in and marked installed.
                     foreach (var source in uploadedSource.Sources.Where(x => x.WillItUninstall))
                     {
-                        //request uninstall -> delete from source path
-                        Directory.Delete($"{config.SourcePath}{Path.DirectorySeparatorChar}{source.Name}", true);
+                        //request uninstall -> delete from source path (a folder already gone is done)
+                        var uninstallPath = $"{config.SourcePath}{Path.DirectorySeparatorChar}{source.Name}";
+                        if (Directory.Exists(uninstallPath)) Directory.Delete(uninstallPath, true);
                         source.WillItUninstall = false;
                         source.IsInstalled = false;
                     }

@@ -21,9 +21,8 @@ namespace LorlaNor.Services.Settings
         {
             var settingValues = await GetSettings(classKey);
 
-            // The key is lowercased before matching but SettingKey is not, so only records stored
-            // with lowercase keys are found here.
-            var value = settingValues.FirstOrDefault(x => x.SettingKey == key.ToLowerInvariant());
+            // Matching is case-insensitive on both sides, as when properties are bound.
+            var value = settingValues.FirstOrDefault(x => x.SettingKey.ToLowerInvariant() == key.ToLowerInvariant());
             if (value == null) return defaultValue;
 
             // Convert.ChangeType handles only IConvertible targets and uses the current culture;
@@ -76,7 +75,7 @@ namespace LorlaNor.Services.Settings
 
             foreach (var prop in type.GetProperties())
             {
-                // Matching here is case-insensitive on both sides, unlike GetSettingByKey.
+                // Matching here is case-insensitive on both sides, as in GetSettingByKey.
                 var setting = settingValues.FirstOrDefault(x => x.SettingKey.ToLowerInvariant() == prop.Name.ToLowerInvariant());
 
                 if (SettingValueReflection.IsSettingValueType(prop.PropertyType))

@@ -295,8 +295,9 @@ public class SourceOperation : ISourceOperation
         {
             var result = new TDictionary();
             var methods = FindMethods(sourceName, methodName, requestType);
+            // A display name that several source types offer is listed once, with the first method found.
             foreach (var item in methods)
-                result.Add(((DisplayName)item.GetCustomAttribute(typeof(DisplayName)))!.Name, item);
+                result.TryAdd(((DisplayName)item.GetCustomAttribute(typeof(DisplayName)))!.Name, item);
 
 
             return result;

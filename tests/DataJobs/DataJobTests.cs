@@ -76,11 +76,12 @@ public class DataJobTests : IDisposable
     public async Task Settings_are_read_bound_updated_and_resolved()
     {
         var svc = _p.GetRequiredService<ISystemSettingService>();
-        foreach (var (k, v) in new[] { ("size", "5"), ("limit", ""), ("count", "7"), ("day", "friday"), ("grid", "[{'value':'1'}]") })
+        foreach (var (k, v) in new[] { ("size", "5"), ("limit", ""), ("Count", "7"), ("day", "friday"), ("grid", "[{'value':'1'}]") })
             await Add(new SystemSetting { SettingGroupKey = nameof(DjSetting), SettingKey = k, SettingValue = v });
 
         Assert.Equal(5, await svc.GetSettingByKey(nameof(DjSetting), "Size", 0));
         Assert.Equal(42, await svc.GetSettingByKey(nameof(DjSetting), "missing", 42));
+        Assert.Equal(7, await svc.GetSettingByKey(nameof(DjSetting), "Count", 0));
         var s = (DjSetting)await svc.LoadSetting(typeof(DjSetting), null);
         Assert.Equal((5, (int?)null, 7, DayOfWeek.Friday, "1"), (s.Size, s.Limit, s.Count.Value, s.Day.Value, s.Grid.Value[0].value));
         Assert.NotNull(s.Run);

@@ -55,10 +55,12 @@ public class ContainerApiTests
         using var scope = _fixture.App.Services.CreateScope();
         var refusing = scope.ServiceProvider.GetRequiredService<ApiConfig>().ManagementAddress;
 
-        var page = await Caller.Resolve<IContainerService>(scope).GetEntities<Widget, EntityPage<Widget>>(ContainerUrl, limit: 5);
+        var containers = Caller.Resolve<IContainerService>(scope);
+        var page = await containers.GetEntities<Widget, EntityPage<Widget>>(ContainerUrl, limit: 5);
 
         Assert.Equal(("?Limit=5&Page=1", false), (page.Query, page.IsMigrate));
-        Assert.Null(await Caller.Resolve<IContainerService>(scope).GetEntities<Widget, EntityPage<Widget>>(refusing));
-        Assert.Null(await Caller.Resolve<IContainerService>(scope).GetMigrateValidationSnapshotJson(refusing));
+        // The same client goes to the container each call names.
+        Assert.Null(await containers.GetEntities<Widget, EntityPage<Widget>>(refusing));
+        Assert.Null(await containers.GetMigrateValidationSnapshotJson(refusing));
     }
 }

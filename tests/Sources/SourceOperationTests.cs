@@ -1,7 +1,11 @@
 using System.Reflection;
+using LorlaNor.Core.Configuration;
 using LorlaNor.Core.Events;
+using LorlaNor.Core.TypeFinder;
 using LorlaNor.Services;
 using LorlaNor.Services.SourceOperations;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
@@ -54,6 +58,17 @@ public class SourceOperationTests
         Assert.Equal("ConvertProduct", ((MethodInfo)Assert.Single(operation.GetMethodInfos(requestType: "Post")).Value).Name);
         Assert.Empty(operation.GetMethodInfos("Sample Source", "No Such Method"));
         Assert.Throws<ArgumentException>(() => operation.GetMethodInfos("Sample Source", requestType: "post"));
+        // Two source types that offer a method under one display name list it once.
+        var twins = Directory.CreateTempSubdirectory("lorlanor-twins-").FullName;
+        var emitted = CSharpCompilation.Create("Twins", new[] { CSharpSyntaxTree.ParseText("""
+                using LorlaNor.Abstract.Shared; using LorlaNor.Core.Attributes;
+                [SourceType("TwinA", "Twin A")] public class TwinA : IAbstract { [DisplayName("Twin Read"), Show] public void Read() { } }
+                [SourceType("TwinB", "Twin B")] public class TwinB : IAbstract { [DisplayName("Twin Read"), Show] public void Read() { } }
+                """) }, ((string)AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES")).Split(Path.PathSeparator).Select(p => MetadataReference.CreateFromFile(p)),
+            new CSharpCompilationOptions(OutputKind.DynamicallyLinkedLibrary)).Emit(Path.Combine(twins, "Twins.dll"));
+        Assert.True(emitted.Success);
+        var twinOperation = new SourceOperation(scope.ServiceProvider.GetRequiredService<ISourceTypeFinder>(), scope.ServiceProvider, new ApiConfig { SourcePath = twins });
+        Assert.Equal("Twin Read", Assert.Single(twinOperation.GetMethodInfos()).Key);
 
         const string read = "{ displayName = Sample Read Products, operationKind = 0, entityType = 1, subEntityType = 0, priority = 0 }";
         const string lookup = "{ displayName = Sample Source Lookup, operationKind = 2, entityType = 0, subEntityType = 0, priority = 1 }";

@@ -23,7 +23,8 @@ public class UploadedSourcesTests
         var list = Path.Combine(tempPath, "sources.json");
         File.WriteAllText(list, """
             {"UploadedSources": [{"VerName": "v2", "Sources": [
-              {"Name": "Old", "WillItUninstall": true, "IsInstalled": true}, {"Name": "Sample", "WillItInstall": true}]}]}
+              {"Name": "Old", "WillItUninstall": true, "IsInstalled": true}, {"Name": "Gone", "WillItUninstall": true},
+              {"Name": "Sample", "WillItInstall": true}]}]}
             """);
         await _fixture.Sql("""DELETE FROM "Sources" WHERE "SourceType" = 'SampleSource'""");
 
@@ -39,7 +40,7 @@ public class UploadedSourcesTests
 
         Assert.False(Directory.Exists(Path.Combine(sourcePath, "Old")));
         Assert.True(File.Exists(Path.Combine(sourcePath, "Sample", "LorlaNor.Source.Sample.dll")));
-        Assert.Equal(new[] { "Old False False False", "Sample False False True" }, JsonConvert.DeserializeObject<UploadList>(File.ReadAllText(list))
+        Assert.Equal(new[] { "Old False False False", "Gone False False False", "Sample False False True" }, JsonConvert.DeserializeObject<UploadList>(File.ReadAllText(list))
             .UploadedSources.Single().Sources.Select(s => $"{s.Name} {s.WillItInstall} {s.WillItUninstall} {s.IsInstalled}"));
         Assert.Equal("Sample Source", await _fixture.Scalar(
             """SELECT string_agg("SourceName", ',') FROM "Sources" WHERE "SourceType" = 'SampleSource'"""));
