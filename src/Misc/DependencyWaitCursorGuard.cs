@@ -13,6 +13,8 @@ internal static class DependencyWaitCursorGuard
     // her "hala Waiting" bildirimi (ReportWaiting) floor'u yalnız küçültür.
     // Key format: project-method × source × target × entityType × contextType.
     private static readonly ConcurrentDictionary<string, long> _floors = new();
+    // Queue rows deleted since the pass began; later pages' offsets are that many rows lower.
+    private static readonly ConcurrentDictionary<string, int> _deleted = new();
 
     internal static string BuildKey(
         int projectMethodId,
@@ -23,10 +25,20 @@ internal static class DependencyWaitCursorGuard
         => $"{projectMethodId}|{sourceBindingId}|{targetBindingId}|{entityName}|{contextType}";
 
     /// <summary>
-    /// Clears the floor so a new read pass starts with no floor until something reports waiting.
+    /// Clears the floor so a new read pass starts with no floor until something reports waiting,
+    /// and no deleted rows.
     /// </summary>
     internal static void BeginReadPass(string key)
-        => _floors.TryRemove(key, out _);
+    {
+        _floors.TryRemove(key, out _);
+        _deleted.TryRemove(key, out _);
+    }
+
+    internal static void ReportDeleted(string key, int count)
+        => _deleted.AddOrUpdate(key, count, (_, current) => current + count);
+
+    internal static int DeletedInPass(string key)
+        => _deleted.TryGetValue(key, out var count) ? count : 0;
 
     /// <summary>
     /// First report sets the floor; later ones only lower it, e.g. reports 40 then 25 then 30 leave

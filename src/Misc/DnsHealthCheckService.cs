@@ -10,7 +10,7 @@ public class DnsHealthCheckService : IHealthCheck
     {
         // Pings the local host name; a failed status reports unhealthy, but exceptions from Send
         // or name lookup propagate to the caller.
-        Ping ping = new();
+        using Ping ping = new();
         var pingreply = ping.Send(Dns.GetHostName());
         var dns = new Dictionary<string, object>()
         {

@@ -380,7 +380,7 @@ var {parentVar} = extra;
                 return intValue.ToString(System.Globalization.CultureInfo.InvariantCulture);
             if (decimal.TryParse(formule, System.Globalization.NumberStyles.AllowLeadingSign | System.Globalization.NumberStyles.AllowDecimalPoint, System.Globalization.CultureInfo.InvariantCulture, out var decimalValue))
                 return decimalValue.ToString(System.Globalization.CultureInfo.InvariantCulture) + "m";
-            return "\"" + formule.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+            return "\"" + formule.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\r", "\\r").Replace("\n", "\\n") + "\"";
         }
 
         private void AppendFieldAssignments(StringBuilder sb, List<ProjectMappingField> fields, string targetAlias, string indent = "")

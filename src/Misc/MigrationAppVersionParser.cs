@@ -37,8 +37,8 @@ namespace LorlaNor.Services.Misc
             if (verPart.Length == 0)
                 throw new InvalidOperationException($"ContainerImageTag geçersiz; sürüm segmentleri yok: '{containerImageTag}'.");
 
-            // Empty parts are dropped, so "v3..1" yields [3,1] instead of failing.
-            var rawSegments = verPart.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            // Parts are kept as written, so an empty or space-padded part ("v3..1", "v3. 1") fails below.
+            var rawSegments = verPart.Split(new[] { '.' }, StringSplitOptions.None);
             if (rawSegments.Length == 0)
                 throw new InvalidOperationException($"ContainerImageTag geçersiz; sürüm segmentleri yok: '{containerImageTag}'.");
 

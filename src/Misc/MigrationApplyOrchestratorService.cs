@@ -141,7 +141,8 @@ public sealed class MigrationApplyOrchestratorService : IMigrationApplyOrchestra
 
         try
         {
-            IDbContextTransaction dbTransaction = await _db.Database.BeginTransactionAsync(combinedCt);
+            // Disposing the transaction rolls it back when a phase throws before the commit.
+            await using IDbContextTransaction dbTransaction = await _db.Database.BeginTransactionAsync(combinedCt);
 
             connection = (NpgsqlConnection)_db.Database.GetDbConnection();
             if (connection.State != ConnectionState.Open)

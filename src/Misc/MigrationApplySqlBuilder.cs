@@ -43,8 +43,8 @@ namespace LorlaNor.Services.Misc
             {
                 var colName = prop.Name;
 
-                // PK kolonuna satır üzerinde dokunulmaz.
-                if (pk != null && string.Equals(colName, pk, StringComparison.Ordinal))
+                // PK kolonuna satır üzerinde dokunulmaz (PK'nin kendisi key kolonu değilse).
+                if (pk != null && string.Equals(colName, pk, StringComparison.Ordinal) && !string.Equals(colName, keyColumn, StringComparison.Ordinal))
                     continue;
 
                 if (!TryResolveColumn(colName, cols, skippedColumns, out var castSuffix))

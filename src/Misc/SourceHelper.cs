@@ -199,8 +199,10 @@ namespace LorlaNor.Services.Misc
             // İlk sayfada yeni bir okuma geçişi başlatılır
             if (skip == 0) DependencyWaitCursorGuard.BeginReadPass(cursorGuardKey);
 
+            // Rows this pass deleted no longer stand before the offset, so it is lowered by their count.
             var sourceQueues = await GetSourceQueueItemsAsync(
-                sourceProjectMethodBindingId, targetProjectMethodBindingId, projectMethodId, entityName, contextType, projectMethodBindingCallbackId, skip, take);
+                sourceProjectMethodBindingId, targetProjectMethodBindingId, projectMethodId, entityName, contextType, projectMethodBindingCallbackId,
+                skip - DependencyWaitCursorGuard.DeletedInPass(cursorGuardKey), take);
             // No queue rows ends the read with an empty result before the store is touched.
             if (sourceQueues.Count == 0) return new FilterResult<T>();
 
@@ -215,7 +217,7 @@ namespace LorlaNor.Services.Misc
             //   >= 5 gün: kuyruktan silinip loglanır (WaitingForDependency'den çıkarılır)
             //   >= 3 gün: silme eşiğine yaklaştığı loglanır
             if (result.WaitingForDependency.Count > 0)
-                await ExpireStaleDependencyWaitsAsync(result, sourceQueues, entityName);
+                await ExpireStaleDependencyWaitsAsync(result, sourceQueues, entityName, cursorGuardKey);
 
             // Hâlâ bağımlılık bekleyen kayıt varsa en küçük QueueID guard'a bildirilir
             if (result.WaitingForDependency.Count > 0)
@@ -226,7 +228,7 @@ namespace LorlaNor.Services.Misc
             return result;
         }
 
-        private async Task ExpireStaleDependencyWaitsAsync<T>(FilterResult<T> result, List<SourceQueue> sourceQueues, MongoEntityTypeEnum entityName)
+        private async Task ExpireStaleDependencyWaitsAsync<T>(FilterResult<T> result, List<SourceQueue> sourceQueues, MongoEntityTypeEnum entityName, string cursorGuardKey)
             where T : BaseEntityMongo
         {
             // BusinessKey başına en son (en büyük QueueID'li) kuyruk satırı
@@ -263,6 +265,7 @@ namespace LorlaNor.Services.Misc
                 // Queue rows are deleted before items leave WaitingForDependency. If the delete
                 // throws, the result still lists them as waiting.
                 await _SourceQueueDatabase.BulkDelete(expiredQueueRows);
+                DependencyWaitCursorGuard.ReportDeleted(cursorGuardKey, expiredQueueRows.Count);
 
                 foreach (var item in expiredItems)
                 {
@@ -452,6 +455,7 @@ namespace LorlaNor.Services.Misc
         /// the Redis window check.
         /// </summary>
         private static readonly ConcurrentDictionary<int, string> _claimedFullSyncRuns = new();
+        private static readonly Lock _fullSyncFlagLock = new();
 
         /// <summary>Binding için üstlenilen full sync kaydını kaldırır ve işaretlenmiş temizleme işini çalıştırır.</summary>
         public static Task FinalizeFullDataSyncAsync(int sourceProjectMethodBindingId)
@@ -485,8 +489,9 @@ namespace LorlaNor.Services.Misc
             }
 
             // One shared dictionary keyed by source binding id holds the next allowed full-sync
-            // time for every binding. It is read and written back whole, so each call rewrites the
-            // entries of other bindings with what it read.
+            // time for every binding. It is read and written back whole, so the read and the write
+            // are made under one lock, and no call drops another binding's new entry.
+            using var flagScope = _fullSyncFlagLock.EnterScope();
             if (!_redisCacheService.TryGetValue("LogoTigerFullDataSyncSetting", out Dictionary<int, DateTime> lastFlagDict))
             {
                 lastFlagDict = new Dictionary<int, DateTime>();

@@ -80,13 +80,16 @@ WHERE table_schema = 'public'
                 var pkCmd = dbConnection.CreateCommand();
                 try
                 {
-                    // The name is wrapped in double quotes before the regclass cast, so it
-                    // resolves case-sensitively, unlike the column query above.
+                    // The table is matched as in the column query above: case-insensitively, in the
+                    // public schema.
                     pkCmd.CommandText =
                         @"SELECT a.attname AS pk_column
 FROM pg_index i
 JOIN pg_attribute a ON a.attrelid = i.indrelid AND a.attnum = ANY (i.indkey)
-WHERE i.indrelid = ('""' || @tableName || '""')::regclass
+JOIN pg_class c ON c.oid = i.indrelid
+JOIN pg_namespace n ON n.oid = c.relnamespace
+WHERE n.nspname = 'public'
+  AND LOWER(c.relname) = LOWER(@tableName)
   AND i.indisprimary
 LIMIT 1";
                     var pkTableParam = pkCmd.CreateParameter();

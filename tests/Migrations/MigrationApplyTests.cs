@@ -1,6 +1,7 @@
 using System.Net.Http.Json;
 using System.Text.Json;
 using LorlaNor.Core.Infrastructure.Migrations;
+using LorlaNor.Services.Misc;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using Xunit;
@@ -135,6 +136,15 @@ public class MigrationApplyTests : IAsyncLifetime
         await Run(("INSERT", "MigParent", p, new { GlobalID = p, Name = "n", Sizes = new[] { 1, 2 } }, 1));
 
         Assert.Equal("n", await _fixture.Scalar($"""SELECT "Name" || coalesce("Sizes"::text, '') FROM "MigParent" WHERE "GlobalID" = '{p}'"""));
+    }
+
+    [Fact]
+    public async Task A_table_schema_is_found_by_its_name_in_any_letter_case()
+    {
+        await using var connection = new NpgsqlConnection(AppFixture.ConnectionString(AppFixture.Database));
+        await connection.OpenAsync();
+
+        Assert.Equal("MigParentID", (await new TableSchemaCache().GetTableAsync("migparent", connection))?.PrimaryKeyColumn);
     }
 
     [Fact]

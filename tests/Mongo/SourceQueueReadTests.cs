@@ -82,6 +82,16 @@ public class SourceQueueReadTests
 
         Assert.Equal("send: list: log: wait:abc warn:bc", await Read(b));
         Assert.Equal(3L, await _fixture.Scalar($"""SELECT count(*) FROM "SourceQueues" WHERE "SourceProjectMethodBindingId" = {b}"""));
+
+        // A page that drops an expired row does not make the next page pass over an unread one.
+        int p = Bind + 5;
+        await Read(p, "a:P b:P c:P");
+        await _fixture.Sql($"""UPDATE "SourceQueues" SET "CreatedAt" = now() - interval '6 days' WHERE "BusinessKey" = '{p}a'""");
+        using var scope = _fixture.App.Services.CreateScope();
+        var helper = scope.ServiceProvider.GetRequiredService<ISourceHelper>();
+        Task<FilterResult<MgLine>> Page(int skip) => helper.GetFilteredMongoFromSourceQueueAsync<MgLine>(p, TargetBinding, Pm, MongoEntityTypeEnum.Order, QueueContextType.Normal, skip: skip, take: 2, targetId: Target);
+        Assert.Equal($"{p}b", Assert.Single((await Page(0)).WaitingForDependency).BusinessKey);
+        Assert.Equal($"{p}c", Assert.Single((await Page(2)).WaitingForDependency).BusinessKey);
     }
 
     [Fact]

@@ -29,6 +29,9 @@ public class MigrationApplySqlBuilderTests
         Assert.Equal("A", cmd.Parameters["p_Name"]);
         Assert.Null(_builder.BuildInsert("Item", "GlobalID", JObject.Parse("{\"Name\":\"A\"}"), Schema, out _));
         Assert.EndsWith("DO NOTHING", _builder.BuildInsert("Item", "GlobalID", JObject.Parse("{\"GlobalID\":\"0b5f5cde-6c1e-4a8c-9a53-6b1f2f8a3e01\"}"), Schema, out _).Sql);
+        Assert.Equal("INSERT INTO \"Item\" (\"ItemID\", \"Name\") VALUES (@p_ItemID::integer, @p_Name::text) " +
+                     "ON CONFLICT (\"ItemID\") DO UPDATE SET \"Name\" = EXCLUDED.\"Name\"",
+            _builder.BuildInsert("Item", "ItemID", JObject.Parse("{\"ItemID\":7,\"Name\":\"A\"}"), Schema, out _)?.Sql);
     }
 
     [Fact]

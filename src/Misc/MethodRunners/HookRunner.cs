@@ -128,12 +128,11 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 }
 
                 // The parser type is tried with a "System." prefix first, so a short name such as
-                // "String[]" resolves. If neither lookup matches, _parameterType stays null and
-                // the next line throws.
+                // "String[]" resolves. A name that neither lookup resolves is refused below.
                 _parameterType = Type.GetType($"System.{_prjMethod.SrcParserType}") ?? Type.GetType(_prjMethod.SrcParserType);
                 // Only arrays and tuples are accepted, because the items passed to the target are
                 // built as object[].
-                if (!(_parameterType.IsAssignableTo(typeof(Array)) || _parameterType.IsAssignableTo(typeof(ITuple))))
+                if (_parameterType == null || !(_parameterType.IsAssignableTo(typeof(Array)) || _parameterType.IsAssignableTo(typeof(ITuple))))
                 {
                     Log.Error("LorlaNor projelerinde Parametre tipi object demek Array demek olmalıdır. ( Dönen nesnenin object[] arrayi olmasını sağlamak için return new object[] { parametre })");
                     return false;
@@ -166,7 +165,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                                 // alongside the next items. Each write gets the whole target
                                 // result array, and its first element is expected to be the
                                 // CoreResponse.
-                                taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0]));
+                                taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0], realResult));
                             }
                         }
                         else
@@ -179,7 +178,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                                 await _SourceOperation.RealisazeTest(_prjMethod.TrgMethodId, _parameterType, realResult));
                             if (isHook && _prjMethod.TrgSourceType != SourceTypeEnum.Info)
                             {
-                                taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0]));
+                                taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0], realResult));
                             }
                         }
                     }
@@ -201,7 +200,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
 
                         if (isHook && _prjMethod.TrgSourceType != SourceTypeEnum.Info)
                         {
-                            taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0])); 
+                            taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0], items)); 
                         }
 
                     }
@@ -212,7 +211,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
 
                         if (isHook && _prjMethod.TrgSourceType != SourceTypeEnum.Info)
                         {
-                            taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0]));
+                            taskList.Add(WriteToCheckList(sourceResult, (CoreResponse)sourceResult[0], items));
                         }
                     }
                 }
@@ -243,8 +242,9 @@ namespace LorlaNor.Services.Misc.MethodRunners
         /// <summary>
         /// Each response item becomes one row: successes go to CheckList and failures go to
         /// CheckListLog. Each table is written with one bulk add, and only when it has rows.
+        /// records are the items sent to the target, matched to the response items by position.
         /// </summary>
-        public async Task WriteToCheckList(object[] sourceResult, CoreResponse response)
+        public async Task WriteToCheckList(object[] sourceResult, CoreResponse response, object[] records)
         {
             var sw = Stopwatch.StartNew();
 
@@ -257,9 +257,8 @@ namespace LorlaNor.Services.Misc.MethodRunners
 
             foreach (var requestReponseItem in response.Items.Select((row, i) => (row, i)))
             {
-                // The script always receives sourceResult[0], the same value for every response
-                // item, so every row in one response shares the same unique and check values.
-                var (uniqueValue, checkValue) = await RunScript(sourceResult[0]);
+                // The scripts run against the record that the response item answers.
+                var (uniqueValue, checkValue) = await RunScript(records[requestReponseItem.i]);
                 if (requestReponseItem.row.Type == CoreItemType.Success)
                 {
                     var checkList = new CheckList()

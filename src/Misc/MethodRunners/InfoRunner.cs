@@ -40,12 +40,17 @@ namespace LorlaNor.Services.Misc.MethodRunners
         private ProjectMethodInfoModel _prjMethod;
 
         /// <summary>
-        /// The status of GetProjectMethodInfo is not checked. If it fails, Result may be null and
-        /// the next line throws.
+        /// Returns false when GetProjectMethodInfo fails or finds no project method.
         /// </summary>
         public async Task<bool> Info(List<string> jsonSource, int projectMethodId)
         {
-            _prjMethod = (await _SourceOperation.GetProjectMethodInfo(projectMethodId)).Result;
+            var prjMethod = await _SourceOperation.GetProjectMethodInfo(projectMethodId);
+            if (prjMethod.Status == LorlaNor.Abstract.Shared.Status.Error || prjMethod.Result == null)
+            {
+                Log.Error(prjMethod.Message);
+                return false;
+            }
+            _prjMethod = prjMethod.Result;
 
             if (_prjMethod.SrcMethodIsWs)
             {
@@ -73,9 +78,14 @@ namespace LorlaNor.Services.Misc.MethodRunners
                     _parameterType = Type.GetType(_prjMethod.SrcParserType);
 
                     // The bare name is tried first here, the reverse of the order in HookRunner.
-                    // The "System." prefix is used only when that lookup fails or gives a type
-                    // that is neither an array nor a tuple.
-                    if (_parameterType == null || (!_parameterType.IsArray && !_parameterType.IsAssignableTo(typeof(ITuple)))) _parameterType = Type.GetType($"System.{_prjMethod.SrcParserType}");
+                    // The "System." prefix is tried only when that lookup fails or gives a type
+                    // that is neither an array nor a tuple, and a type it does not find keeps the first.
+                    if (_parameterType == null || (!_parameterType.IsArray && !_parameterType.IsAssignableTo(typeof(ITuple)))) _parameterType = Type.GetType($"System.{_prjMethod.SrcParserType}") ?? _parameterType;
+                    if (_parameterType == null)
+                    {
+                        Log.Error($"Parametre tipi bulunamadı: {_prjMethod.SrcParserType}");
+                        return false;
+                    }
 
                     if (_prjMethod.SrcMethodIsParallel)
                     {
