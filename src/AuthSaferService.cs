@@ -27,20 +27,17 @@ public class AuthSaferService : IAuthSaferService
     public async Task<string> GetUsers(string userEnvironment)
     {
         // The environment name is URL-escaped, so characters such as + & or # reach the server as written.
-        var responseBody = await _httpClient.GetStringAsync($"User/UserEnvironment?EnvironmentName=" + Uri.EscapeDataString(userEnvironment ?? string.Empty));
-        return responseBody;
+        return await _httpClient.GetStringAsync($"User/UserEnvironment?EnvironmentName=" + Uri.EscapeDataString(userEnvironment ?? string.Empty));
     }
 
     public async Task<string> GetUserWithName(string userName)
     {
-        var responseBody = await _httpClient.GetStringAsync($"User/UserName?UserName=" + Uri.EscapeDataString(userName ?? string.Empty));
-        return responseBody;
+        return await _httpClient.GetStringAsync($"User/UserName?UserName=" + Uri.EscapeDataString(userName ?? string.Empty));
     }
 
     public async Task<string> GetUserById(string id)
     {
-        var responseBody = await _httpClient.GetStringAsync($"User/" + id);
-        return responseBody;
+        return await _httpClient.GetStringAsync($"User/" + id);
     }
 
     public async Task<string> UpdateUser(string id, string body)

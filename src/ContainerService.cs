@@ -47,8 +47,8 @@ public class ContainerService : IContainerService
         // than an exception.
         if (response.IsSuccessStatusCode)
         {
-            var stream = await response.Content.ReadAsStringAsync();
-            responses = Newtonsoft.Json.JsonConvert.DeserializeObject<TRoot>(stream);
+            var json = await response.Content.ReadAsStringAsync();
+            responses = Newtonsoft.Json.JsonConvert.DeserializeObject<TRoot>(json);
         }
 
         return responses;
@@ -65,8 +65,8 @@ public class ContainerService : IContainerService
 
         if (response.IsSuccessStatusCode)
         {
-            var stream = await response.Content.ReadAsStringAsync();
-            responses = Newtonsoft.Json.JsonConvert.DeserializeObject<TRoot>(stream);
+            var json = await response.Content.ReadAsStringAsync();
+            responses = Newtonsoft.Json.JsonConvert.DeserializeObject<TRoot>(json);
         }
 
         return responses;

@@ -325,8 +325,7 @@ namespace LorlaNor.Services
                 {
                     // This matches the closed forms of IConsumer<>. A class implementing
                     // IConsumer<A> and IConsumer<B> gets one scoped registration for each.
-                    var isMatch = type.IsGenericType && ((Type)criteria).IsAssignableFrom(type.GetGenericTypeDefinition());
-                    return isMatch;
+                    return type.IsGenericType && ((Type)criteria).IsAssignableFrom(type.GetGenericTypeDefinition());
                 }, typeof(IConsumer<>));
 
                 foreach (var i in interfaces)
@@ -359,19 +358,19 @@ namespace LorlaNor.Services
             // reads it, so that method must run after AddGeneralServices.
             _sourceInstallers = new List<Type>();
             var sources = typeFinder.FindClassesOfType(typeof(ISourceInstallation), sourcePath).ToList();
-            foreach (var systemSetting in sources)
+            foreach (var installerType in sources)
             {
-                services.AddScoped(systemSetting);
-                _sourceInstallers.Add(systemSetting);
+                services.AddScoped(installerType);
+                _sourceInstallers.Add(installerType);
             }
         }
 
         public static void InstallSources(this IApplicationBuilder application)
         {
             using IServiceScope serviceScope = application.ApplicationServices.CreateScope();
-            foreach (var systemSetting in _sourceInstallers)
+            foreach (var installerType in _sourceInstallers)
             {
-                var sourceInstaller = serviceScope.ServiceProvider.GetService(systemSetting);
+                var sourceInstaller = serviceScope.ServiceProvider.GetService(installerType);
 
                 // Installers run one at a time in list order, and each one finishes before the
                 // next starts.
@@ -429,9 +428,9 @@ namespace LorlaNor.Services
             // contribute setting types.
             AppDomain.CurrentDomain.GetAssemblies().ToList().ForEach(x =>
             {
-                var settigs = x.GetTypes()
+                var settingTypes = x.GetTypes()
                     .Where(c => c.GetInterfaces().Any(a => a == typeof(ISystemSetting))).ToList();
-                _systemSettings.AddRange(settigs);
+                _systemSettings.AddRange(settingTypes);
             });
 
             foreach (var t in _systemSettings)
@@ -452,13 +451,13 @@ namespace LorlaNor.Services
                 // When Item1 is null, Item2 is the service type and only descriptors without an
                 // ImplementationType are matched, such as factory or instance registrations.
                 // Otherwise Item1 is the service type and Item2 is the implementation.
-                var decisiontType = item.Item1 is null ? item.Item2 : item.Item1;
-                var desicionImplementation = item.Item1 is null ? null : item.Item2;
+                var serviceType = item.Item1 is null ? item.Item2 : item.Item1;
+                var implementationType = item.Item1 is null ? null : item.Item2;
                 // Types that cannot be resolved from the source container are skipped.
-                var foundedService = sourceContainer.ApplicationServices.GetService(decisiontType);
-                if (foundedService == null)
+                var resolvedService = sourceContainer.ApplicationServices.GetService(serviceType);
+                if (resolvedService == null)
                     continue;
-                var serviceDescriptors = sourceServices.Where(q => q.ServiceType == decisiontType && q.ImplementationType == desicionImplementation).ToList();
+                var serviceDescriptors = sourceServices.Where(q => q.ServiceType == serviceType && q.ImplementationType == implementationType).ToList();
                 if (serviceDescriptors == null)
                     continue;
 
@@ -469,16 +468,16 @@ namespace LorlaNor.Services
                     switch (p.Lifetime)
                     {
                         case ServiceLifetime.Singleton:
-                            targetContainer.Services.AddSingleton(decisiontType, _ => foundedService);
+                            targetContainer.Services.AddSingleton(serviceType, _ => resolvedService);
                             break;
                         case ServiceLifetime.Scoped:
-                            targetContainer.Services.AddScoped(decisiontType, _ => foundedService);
+                            targetContainer.Services.AddScoped(serviceType, _ => resolvedService);
                             break;
                         case ServiceLifetime.Transient:
-                            targetContainer.Services.AddTransient(decisiontType, _ => foundedService);
+                            targetContainer.Services.AddTransient(serviceType, _ => resolvedService);
                             break;
                         default:
-                            throw new InvalidOperationException("Unknown lifetime for " + decisiontType.Name);
+                            throw new InvalidOperationException("Unknown lifetime for " + serviceType.Name);
                     }
                 }
             }

@@ -21,8 +21,8 @@ namespace LorlaNor.Services
         /// <summary>
         /// The body is passed on as a string, so callers supply already serialized content.
         /// </summary>
-        Task<string> UpdateUser(string id, string boyd);
-        Task<string> PatchUser(string id, string boyd);
+        Task<string> UpdateUser(string id, string body);
+        Task<string> PatchUser(string id, string body);
         Task<string> DeleteUser(string id);
         Task<string> RevokeEnvironment(string userId, string userEnvironment);
         Task<string> AddEnvironment(string userId, string userEnvironment);

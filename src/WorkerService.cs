@@ -22,15 +22,13 @@ public class WorkerService : IWorkerService
     {
         // The job definition travels escaped in the query string, so very large bodies may exceed
         // URL length limits. A null body throws.
-        var response = await _httpClient.GetAsync($"/AddJob/{triggerName}?Body={Uri.EscapeDataString(body)}");
-        return response;
+        return await _httpClient.GetAsync($"/AddJob/{triggerName}?Body={Uri.EscapeDataString(body)}");
     }
 
     public async Task<HttpResponseMessage> StopJob(string triggerName, string jobName)
     {
         // Trigger and job names are not escaped, so a slash in a name would alter the route.
-        var response = await _httpClient.GetAsync($"/StopJob/{triggerName}/{jobName}");
-        return response;
+        return await _httpClient.GetAsync($"/StopJob/{triggerName}/{jobName}");
     }
 
     /// <summary>
@@ -38,55 +36,46 @@ public class WorkerService : IWorkerService
     /// </summary>
     public async Task<HttpResponseMessage> StopJobImmediately(string triggerName, string jobName)
     {
-        var response = await _httpClient.GetAsync($"/StopJobImmediately/{triggerName}/{jobName}");
-        return response;
+        return await _httpClient.GetAsync($"/StopJobImmediately/{triggerName}/{jobName}");
     }
 
     public async Task<HttpResponseMessage> StopAllJob(string triggerName)
     {
-        var response = await _httpClient.GetAsync($"/StopAllJob/{triggerName}");
-        return response;
+        return await _httpClient.GetAsync($"/StopAllJob/{triggerName}");
     }
 
     public async Task<HttpResponseMessage> StopAllJobImmediately(string triggerName)
     {
-        var response = await _httpClient.GetAsync($"/StopAllJobImmediately/{triggerName}");
-        return response;
+        return await _httpClient.GetAsync($"/StopAllJobImmediately/{triggerName}");
     }
 
     public async Task<HttpResponseMessage> StartJob(string triggerName, string jobName)
     {
-        var response = await _httpClient.GetAsync($"/StartJob/{triggerName}/{jobName}");
-        return response;
+        return await _httpClient.GetAsync($"/StartJob/{triggerName}/{jobName}");
     }
 
     public async Task<HttpResponseMessage> StartAllJob(string triggerName)
     {
-        var response = await _httpClient.GetAsync($"/StartAllJob/{triggerName}");
-        return response;
+        return await _httpClient.GetAsync($"/StartAllJob/{triggerName}");
     }
 
     public async Task<HttpResponseMessage> RemoveJob(string triggerName, string jobName)
     {
-        var response = await _httpClient.GetAsync($"/RemoveJob/{triggerName}/{jobName}");
-        return response;
+        return await _httpClient.GetAsync($"/RemoveJob/{triggerName}/{jobName}");
     }
 
     public async Task<HttpResponseMessage> UpdateJob(string triggerName, string body)
     {
-        var response = await _httpClient.GetAsync($"/UpdateJob/{triggerName}?Body={Uri.EscapeDataString(body)}");
-        return response;
+        return await _httpClient.GetAsync($"/UpdateJob/{triggerName}?Body={Uri.EscapeDataString(body)}");
     }
 
     public async Task<HttpResponseMessage> StateTrigger(string triggerName)
     {
-        var response = await _httpClient.GetAsync($"/State/{triggerName}");
-        return response;
+        return await _httpClient.GetAsync($"/State/{triggerName}");
     }
 
     public async Task<HttpResponseMessage> GetAllJobs(string triggerName)
     {
-        var response = await _httpClient.GetAsync($"/GetAllJobs/{triggerName}");
-        return response;
+        return await _httpClient.GetAsync($"/GetAllJobs/{triggerName}");
     }
 }
