@@ -33,7 +33,7 @@ public class Globals<T, Target>
 /// <summary>
 /// Generic kullanmak istemezsen Globals'i kendin yazabilirsin, oluşturduğun yerde de bunu Evaulatora metoda göndermen yeterli olacaktır
 /// </summary> 
-public class Globals<T, Target, Textra>
+public class Globals<T, Target, TExtra>
 {
     /// <summary>
     /// Same shape as the two-argument version plus extra for one more input.
@@ -41,5 +41,5 @@ public class Globals<T, Target, Textra>
     public T items;
     public Target targets;
     public List<(int Row, object Target)> _mapped = [];
-    public Textra extra;
+    public TExtra extra;
 }

@@ -118,7 +118,7 @@ var {targetListVar} = targets;
 
                     _generatedScripts.Add(scriptCode);
 
-                    var options = new List<Assembly>
+                    var references = new List<Assembly>
                     {
                         Assembly.GetExecutingAssembly(),
                         typeof(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException).Assembly,
@@ -131,7 +131,7 @@ var {targetListVar} = targets;
 
                     scriptRunner = _scriptCache.GetOrAdd(fullCacheKey, key =>
                     {
-                        var script = CSharpScript.Create(scriptCode, ScriptOptions.Default.AddReferences(options), typeof(Globals<TSourceModelType, TargetModelType>));
+                        var script = CSharpScript.Create(scriptCode, ScriptOptions.Default.AddReferences(references), typeof(Globals<TSourceModelType, TargetModelType>));
                         script.Compile();
                         return script.CreateDelegate();
                     });
@@ -172,7 +172,7 @@ var {targetListVar} = targets;
                 fieldsLookup.TryGetValue(mapping.ProjectMappingID, out var fields);
                 childrenLookup.TryGetValue(mapping.ProjectMappingID, out var children);
 
-                var node = new MappingNode
+                return new MappingNode
                 {
                     Mapping = mapping,
                     Fields = fields ?? new List<ProjectMappingField>(),
@@ -180,8 +180,6 @@ var {targetListVar} = targets;
                         .Select(BuildNode)
                         .ToList()
                 };
-
-                return node;
             }
 
             return BuildNode(rootMapping);
@@ -268,7 +266,7 @@ var {parentVar} = extra;
 
                     _generatedScripts.Add(scriptCode);
 
-                    var options = new List<Assembly>
+                    var references = new List<Assembly>
                     {
                         Assembly.GetExecutingAssembly(),
                         typeof(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException).Assembly,
@@ -282,7 +280,7 @@ var {parentVar} = extra;
 
                     scriptRunner = _scriptCache.GetOrAdd(fullCacheKey, key =>
                     {
-                        var script = CSharpScript.Create(scriptCode, ScriptOptions.Default.AddReferences(options),
+                        var script = CSharpScript.Create(scriptCode, ScriptOptions.Default.AddReferences(references),
                             typeof(Globals<TSourceModelType, TargetModelType, TExtraModelType>));
                         script.Compile();
                         return script.CreateDelegate();
@@ -578,7 +576,7 @@ var {childAlias} = {parentAlias}.{sourcePropertyName};
 
                     _generatedScripts.Add(scriptCode);
 
-                    var options = new List<Assembly>
+                    var references = new List<Assembly>
                     {
                         Assembly.GetExecutingAssembly(),
                         typeof(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException).Assembly,
@@ -590,7 +588,7 @@ var {childAlias} = {parentAlias}.{sourcePropertyName};
 
                     runner = _scriptCache.GetOrAdd(cacheKey, key =>
                     {
-                        var script = CSharpScript.Create<object>(scriptCode, ScriptOptions.Default.AddReferences(options), globalsType);
+                        var script = CSharpScript.Create<object>(scriptCode, ScriptOptions.Default.AddReferences(references), globalsType);
                         script.Compile();
                         return script.CreateDelegate();
                     });
@@ -699,7 +697,7 @@ var {targetListVar} = new List<{targetListType.Name}>();
 
                     _generatedScripts.Add(scriptCode);
 
-                    var options = new List<Assembly>
+                    var references = new List<Assembly>
                     {
                         Assembly.GetExecutingAssembly(),
                         typeof(Microsoft.CSharp.RuntimeBinder.RuntimeBinderException).Assembly,
@@ -712,7 +710,7 @@ var {targetListVar} = new List<{targetListType.Name}>();
 
                     runner = _scriptCache.GetOrAdd(cacheKey, key =>
                     {
-                        var script = CSharpScript.Create<object>(scriptCode, ScriptOptions.Default.AddReferences(options), globalsType);
+                        var script = CSharpScript.Create<object>(scriptCode, ScriptOptions.Default.AddReferences(references), globalsType);
                         script.Compile();
                         return script.CreateDelegate();
                     });

@@ -50,7 +50,6 @@ public sealed class MappingException : Exception
 			}
 		}
 
-		string text = sb.ToString();
-		return text;
+		return sb.ToString();
 	}
 }

@@ -48,7 +48,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
         private Global _global = new Global();
         private FieldInfo _fieldInfo = null;
         private object _instance = null;
-        private bool _isDict = false;
+        private bool _isTyped = false;
         private JsonSerializerOptions jsonOptions = new JsonSerializerOptions
         {
             WriteIndented = true
@@ -86,7 +86,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
             List<EntityModel.CheckList.CheckListLog> valuesToCheckListLogs = new List<EntityModel.CheckList.CheckListLog>();
 
 
-            foreach (var (requestReponseItem, index) in response.Items.Select((row, i) => (row, i)))
+            foreach (var (responseItem, index) in response.Items.Select((row, i) => (row, i)))
             {
 
                 // Only slot 0 of the copy is swapped per item; the other elements of sourceResult
@@ -99,7 +99,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 // SetScriptRunners must have run first.
                 var (uniqueValue, checkValue) = await RunScript(sourceResultTemp[0]);
 
-                if (requestReponseItem.Type == CoreItemType.Success)
+                if (responseItem.Type == CoreItemType.Success)
                 {
                     var checkListItem = new EntityModel.CheckList.CheckList()
                     {
@@ -132,9 +132,9 @@ namespace LorlaNor.Services.Misc.MethodRunners
                         CheckValue = checkValue,
                         UniqueID = uniqueValue,
                         SourceJson = JsonSerializer.Serialize(sourceResultTemp, jsonOptions),
-                        TargetJson = requestReponseItem.TargetJson,
-                        Description = requestReponseItem.Description,
-                        SourceReferralLink = requestReponseItem.ReferralLink
+                        TargetJson = responseItem.TargetJson,
+                        Description = responseItem.Description,
+                        SourceReferralLink = responseItem.ReferralLink
                     };
                     ((LorlaNor.Core.Entities.IEntity)checkListLogItem).CreatedAt = DateTime.Now;
                     valuesToCheckListLogs.Add(checkListLogItem);
@@ -162,11 +162,11 @@ namespace LorlaNor.Services.Misc.MethodRunners
         {
             // The flag is true when the parameter type's name does not start with "Dictionary".
             // Those items take the typed-globals path, and dictionaries take the dynamic path.
-            _isDict = !_parameterType.Name.StartsWith("Dictionary");
+            _isTyped = !_parameterType.Name.StartsWith("Dictionary");
 
-            if (_isDict)
+            if (_isTyped)
             {
-                var dictMetaRefs = new List<MetadataReference>
+                var references = new List<MetadataReference>
                 {
                     MetadataReference.CreateFromFile(_parameterType.GetTypeInfo().Assembly.Location)
                 };
@@ -186,13 +186,13 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 // The unique script is always compiled, so it must be set.
                 if (!string.IsNullOrEmpty(_prjMethod.CheckScript))
                 {
-                    var checkScript = CSharpScript.Create<object>(_prjMethod.CheckScript, ScriptOptions.Default.AddReferences(dictMetaRefs), globalsType: _instance.GetType());
+                    var checkScript = CSharpScript.Create<object>(_prjMethod.CheckScript, ScriptOptions.Default.AddReferences(references), globalsType: _instance.GetType());
                     // Compiling here surfaces script errors once, before any item is processed.
                     checkScript.Compile();
                     _checkScriptRunner = checkScript.CreateDelegate();
                 }
 
-                var uniqueScript = CSharpScript.Create<object>(_prjMethod.UniqueScript, ScriptOptions.Default.AddReferences(dictMetaRefs), globalsType: _instance.GetType());
+                var uniqueScript = CSharpScript.Create<object>(_prjMethod.UniqueScript, ScriptOptions.Default.AddReferences(references), globalsType: _instance.GetType());
 
                 uniqueScript.Compile();
                 _uniqueScriptRunner = uniqueScript.CreateDelegate();
@@ -232,7 +232,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
         {
             var uniqueValue = "";
             var checkValue = "";
-            if (_isDict)
+            if (_isTyped)
             {
                 // One shared globals instance is overwritten for each item, so calls must run one
                 // at a time. WriteToCheckList awaits each call in turn.

@@ -69,12 +69,12 @@ namespace LorlaNor.Services.Misc.MethodRunners
         private ProjectMethodInfoModel _prjMethod;
         private Global _global = new Global();
         /// <summary>
-        /// _fieldInfo and _instance are only set on the _isDict branch. RunScript reads them only
-        /// when _isDict is true.
+        /// _fieldInfo and _instance are only set on the _isTyped branch. RunScript reads them only
+        /// when _isTyped is true.
         /// </summary>
         private System.Reflection.FieldInfo _fieldInfo = null;
         private object _instance = null;
-        private bool _isDict = false;
+        private bool _isTyped = false;
 
         /// <summary>
         /// Returns false when the method info, the source call or the parameter-type check reports
@@ -108,9 +108,9 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 }
 
                 var inHookRunner = new InHookRunner(_SourceMethodDatabase, _ProjectDatabase, _SourceDatabase, _ProjectMethodDatabase, _SourceOperation);
-                foreach (var ss in sourceResponse.Result.Result) 
+                foreach (var message in sourceResponse.Result.Result) 
                 {
-                    bool result = await inHookRunner.RunHook(ss, _prjMethod.ProjectId, _prjMethod.ProjectMethodId);
+                    await inHookRunner.RunHook(message, _prjMethod.ProjectId, _prjMethod.ProjectMethodId);
                 }
 
                 return true;
@@ -155,7 +155,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                         // A non-array type is wrapped as a one-element array. An array type is
                         // cast directly, and the cast throws if the value is not an object[].
                         var realResult = !_parameterType.IsArray ? new object[] { item } : (object[])item;
-                        if (_isDict)
+                        if (_isTyped)
                         {
                             sourceResult = (object[])(isHook ? await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, realResult) :
                                 await _SourceOperation.RealisazeTest(_prjMethod.TrgMethodId, _parameterType, realResult));
@@ -193,7 +193,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                         _global.item = finalResult?.ToExpandoObject();
                     }
 
-                    if (_isDict)
+                    if (_isTyped)
                     {
                         sourceResult = (object[])(isHook ? await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, items) :
                         await _SourceOperation.RealisazeTest(_prjMethod.TrgMethodId, _parameterType, items));
@@ -255,11 +255,11 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 WriteIndented = true
             };
 
-            foreach (var requestReponseItem in response.Items.Select((row, i) => (row, i)))
+            foreach (var responseItem in response.Items.Select((row, i) => (row, i)))
             {
                 // The scripts run against the record that the response item answers.
-                var (uniqueValue, checkValue) = await RunScript(records[requestReponseItem.i]);
-                if (requestReponseItem.row.Type == CoreItemType.Success)
+                var (uniqueValue, checkValue) = await RunScript(records[responseItem.i]);
+                if (responseItem.row.Type == CoreItemType.Success)
                 {
                     var checkList = new CheckList()
                     {
@@ -275,7 +275,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
                     };
                     ((IEntity)checkList).CreatedAt = DateTime.Now;
                     checkList.IsHook = true;
-                    checkList.OffSystemTransfer = requestReponseItem.row.OffSystemTransfer;
+                    checkList.OffSystemTransfer = responseItem.row.OffSystemTransfer;
                     valuesToCheckList.Add(checkList);
                 }
                 else
@@ -294,9 +294,9 @@ namespace LorlaNor.Services.Misc.MethodRunners
                         CheckValue = checkValue,
                         UniqueID = uniqueValue,
                         SourceJson = JsonSerializer.Serialize(sourceResult, options),
-                        TargetJson = requestReponseItem.row.TargetJson,
-                        Description = requestReponseItem.row.Description,
-                        SourceReferralLink = requestReponseItem.row.ReferralLink
+                        TargetJson = responseItem.row.TargetJson,
+                        Description = responseItem.row.Description,
+                        SourceReferralLink = responseItem.row.ReferralLink
                     };
                     ((IEntity)checkListLog).CreatedAt = DateTime.Now;
                     checkListLog.IsHook = true;
@@ -315,10 +315,10 @@ namespace LorlaNor.Services.Misc.MethodRunners
         }
         private void SetScriptRunners()
         {
-            // _isDict is true when the type name does not start with "Dictionary". The true branch
+            // _isTyped is true when the type name does not start with "Dictionary". The true branch
             // compiles against the typed Globals<T>, and the false branch uses the dynamic Global.
-            _isDict = _parameterType.Name.StartsWith("Dictionary") ? false : true;
-            if (_isDict)
+            _isTyped = !_parameterType.Name.StartsWith("Dictionary");
+            if (_isTyped)
             {
                 // The script needs a reference to the assembly that defines the parameter type so
                 // it can name its members.
@@ -376,7 +376,7 @@ namespace LorlaNor.Services.Misc.MethodRunners
         {
             string uniqueValue = "";
             string checkValue = "";
-            if (_isDict)
+            if (_isTyped)
             {
                 _fieldInfo.SetValue(_instance, item);
                 uniqueValue = (await _uniqueScriptRunner(_instance)).ToString();

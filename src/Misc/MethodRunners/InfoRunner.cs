@@ -58,11 +58,11 @@ namespace LorlaNor.Services.Misc.MethodRunners
                 var sourceResponse = await _SourceOperation.RealisazeWebSocketTest(_prjMethod.SrcMethodId, cts);
                 var inHookRunner = new InfoInHookRunner(_SourceMethodDatabase, _ProjectDatabase, _SourceDatabase, _ProjectMethodDatabase, _SourceOperation);
 
-                foreach (var ss in sourceResponse.Result.Result)
+                foreach (var message in sourceResponse.Result.Result)
                 {
                     // Each web-socket message is forwarded as a one-element list, and the
                     // jsonSource argument is not used on this path.
-                    bool result = await inHookRunner.Info(new List<string> { ss }, _prjMethod.ProjectMethodId);
+                    await inHookRunner.Info(new List<string> { message }, _prjMethod.ProjectMethodId);
                 }
 
                 return true;
@@ -94,17 +94,17 @@ namespace LorlaNor.Services.Misc.MethodRunners
                         var splitJsonModel = (ISplitJson)sourceResponse.Result.Result.Value;
                         await splitJsonModel.DeleteFile();
 
-                        foreach (var item1 in sourceResponse.Result.Result.Values)
+                        foreach (var value in sourceResponse.Result.Result.Values)
                         {
-                            var realResult = !_parameterType.IsArray ? new object[] { item1 } : (object[])item1;
-                            var trgResults = await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, realResult);
+                            var realResult = !_parameterType.IsArray ? new object[] { value } : (object[])value;
+                            await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, realResult);
                         }
                     }
                     else
                     {
                         object finalResult = sourceResponse.Result.Result.Value;
                         object[] items = !_parameterType.IsArray ? new object[] { finalResult } : (object[])finalResult;
-                        var trgResults = await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, items);
+                        await _SourceOperation.RealisazeHook(_prjMethod.TrgMethodId, _parameterType, items);
                     }
                 }
                 return true;
