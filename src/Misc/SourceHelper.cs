@@ -248,14 +248,14 @@ namespace LorlaNor.Services.Misc
                     continue;
 
                 // CreatedAt yoksa yaş hesaplanamaz; kayıt beklemeye devam eder.
-                if (((IEntity)queueRow).CreatedAt == default)
+                if (queueRow.CreatedAt == default)
                     continue;
 
                 // Age counts from the queue row's creation in local time, matching the
                 // DateTime.Now stamp written when queuing. For example, a row created 5.2 days ago
                 // is deleted, one 3.5 days old gets a warning, and one 2 days old is left as it
                 // is.
-                var ageDays = (now - ((IEntity)queueRow).CreatedAt).TotalDays;
+                var ageDays = (now - queueRow.CreatedAt).TotalDays;
                 if (ageDays >= DependencyWaitExpireDays) { expiredItems.Add(item); expiredQueueRows.Add(queueRow); }
                 else if (ageDays >= DependencyWaitWarnAfterDays) result.AboutToExpireDependencyWaits.Add(item);
             }
@@ -347,9 +347,8 @@ namespace LorlaNor.Services.Misc
             insertItems.ForEach(x => x.OperationType = QueueOperationType.Insert);
             updateItems.ForEach(x => x.OperationType = QueueOperationType.Update);
 
-            var fetchedList = list;
             if (transactionId != null)
-                fetchedList.ForEach(q => q.TransactionId = transactionId);
+                list.ForEach(q => q.TransactionId = transactionId);
 
             List<T> listFilteredWithMongoUniqueID = [.. insertItems, .. updateItems];
 
@@ -377,7 +376,7 @@ namespace LorlaNor.Services.Misc
                             OperationType = queueOperationType ?? q.OperationType,
                             ContextData = q.ContextData,
                         };
-                        ((IEntity)item).CreatedAt = DateTime.Now;
+                        item.CreatedAt = DateTime.Now;
                         sourceQueues.Add(item);
                     }
 
@@ -411,12 +410,12 @@ namespace LorlaNor.Services.Misc
 
             // Cleanup needs a claimed full-sync TransactionId. An empty fetch marks nothing, so an
             // empty source response cannot wipe the collection.
-            if (transactionId == null || fetchedList.Count == 0)
+            if (transactionId == null || list.Count == 0)
                 return;
 
             // Değişmeyen kayıtlar da bu çalışmanın TransactionID'siyle yazılır; böylece temizlemede silinmezler.
             var changedKeys = listFilteredWithMongoUniqueID.Select(x => x.BusinessKey).ToHashSet();
-            var unchangedItems = fetchedList.Where(x => !changedKeys.Contains(x.BusinessKey)).ToList();
+            var unchangedItems = list.Where(x => !changedKeys.Contains(x.BusinessKey)).ToList();
             if (unchangedItems.Count > 0)
             {
                 var unchangedCollectionName = await _mongoRepository.GetCollectionName<T>();
@@ -497,7 +496,7 @@ namespace LorlaNor.Services.Misc
                 lastFlagDict = new Dictionary<int, DateTime>();
             }
 
-            var remove24 = currentTime.AddDays(1);
+            var nextAllowedFullSyncTime = currentTime.AddDays(1);
 
             // The flag is missing, or its time has passed, so this run claims the full sync and
             // pushes the next allowed time one day ahead. For example, a flag of 09:00 UTC checked
@@ -506,7 +505,7 @@ namespace LorlaNor.Services.Misc
             // and no cleanup is marked.
             if (!lastFlagDict.TryGetValue(sourceProjectMethodBindingId, out DateTime lastFlag) || lastFlag <= currentTime)
             {
-                lastFlagDict[sourceProjectMethodBindingId] = remove24;
+                lastFlagDict[sourceProjectMethodBindingId] = nextAllowedFullSyncTime;
                 _redisCacheService.Set("LogoTigerFullDataSyncSetting", lastFlagDict);
                 if (!string.IsNullOrEmpty(currentTransactionId))
                     _claimedFullSyncRuns[sourceProjectMethodBindingId] = currentTransactionId;

@@ -95,7 +95,7 @@ namespace LorlaNor.Services.Settings
                         // Dictionary.Add throws on a duplicate key, so two columns sharing a
                         // ColumnPrivateName fail the whole call.
                         case "text":
-                            item.Add(column.ColumnPrivateName, (val == null) ? null : val);
+                            item.Add(column.ColumnPrivateName, val);
                             break;
                         case "int":
                             // Convert.ToInt32 and the double and date conversions below follow the

@@ -22,14 +22,12 @@ namespace LorlaNor.Services.Settings
             var settingValues = await GetSettings(classKey);
 
             // Matching is case-insensitive on both sides, as when properties are bound.
-            var value = settingValues.FirstOrDefault(x => x.SettingKey.ToLowerInvariant() == key.ToLowerInvariant());
-            if (value == null) return defaultValue;
+            var setting = settingValues.FirstOrDefault(x => x.SettingKey.ToLowerInvariant() == key.ToLowerInvariant());
+            if (setting == null) return defaultValue;
 
             // Convert.ChangeType handles only IConvertible targets and uses the current culture;
             // an unconvertible value throws rather than falling back to defaultValue.
-            object result = Convert.ChangeType(value.SettingValue, typeof(T));
-
-            return (T)result;
+            return (T)Convert.ChangeType(setting.SettingValue, typeof(T));
         }
 
         public async Task<IList<SystemSetting>> GetSettings(string classKey)

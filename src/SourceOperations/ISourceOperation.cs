@@ -30,6 +30,6 @@ namespace LorlaNor.Services.SourceOperations
         /// </summary>
         Task<object> InvokeMethod(string sourceName, string methodName, bool isDirectCall = false, ProjectMethodInfoModel projectMethodInfoModel = null, params object[] methodParameters);
 
-        Task<SourceTestReponse> TestSource(string SourceName);
+        Task<SourceTestReponse> TestSource(string sourceName);
     }
 }

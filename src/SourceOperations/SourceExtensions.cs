@@ -27,13 +27,13 @@ namespace LorlaNor.Services.SourceOperations
                 // Builds a fresh filter per item, so each item runs its own query against the
                 // condition table.
                 Expression<Func<ErpCondition, bool>> expr = GetErpConditionExpr(item, typeof(T));
-                var supList = erpConditionRepo.Table.Where(expr)
+                var matchingConditions = erpConditionRepo.Table.Where(expr)
                     .Where(x => projectMethodId == null || x.ProjectMethodID == projectMethodId);
-                foreach (var sup in supList)
+                foreach (var condition in matchingConditions)
                 {
                     // Assumes FieldKey names a property of T; a missing name makes GetProperty
                     // return null and throws here.
-                    typeof(T).GetProperty(sup.FieldKey).SetValue(item, sup.FieldValue);
+                    typeof(T).GetProperty(condition.FieldKey).SetValue(item, condition.FieldValue);
                 }
             }
             return items;
@@ -109,11 +109,10 @@ namespace LorlaNor.Services.SourceOperations
                 }
             }
             // An item that offers no criterion matches no condition.
-            Expression<Func<ErpCondition, bool>> lambdaExpr = Expression.Lambda<Func<ErpCondition, bool>>(
+            return Expression.Lambda<Func<ErpCondition, bool>>(
                 binExpr ?? Expression.Constant(false),
                 parameters: xParameter
             );
-            return lambdaExpr;
         }
         private static Expression Contains(Expression left, string value)
         {

@@ -38,16 +38,16 @@ public class SourceOperation : ISourceOperation
 
     private List<MethodInfo> FindMethods(string sourceName = "", string methodName = "", string requestType = "")
     {
-        var finders = FindSourceTypes(sourceName);
+        var sourceTypes = FindSourceTypes(sourceName);
         var methods = new List<MethodInfo>();
-        foreach (var item in finders)
+        foreach (var item in sourceTypes)
         {
-            var enumFindMethodsInfo = item.GetMethods().Where(x =>
+            var displayedMethods = item.GetMethods().Where(x =>
                     x.GetCustomAttribute<DisplayName>() != null && x.GetCustomAttribute<Show>() != null)
                 .ToList();
             if (!string.IsNullOrEmpty(methodName))
             {
-                enumFindMethodsInfo = enumFindMethodsInfo.Where(x =>
+                displayedMethods = displayedMethods.Where(x =>
                     x.GetCustomAttributes(typeof(DisplayName), true).Any(q => ((DisplayName)q).Name == methodName)).ToList();
             }
 
@@ -56,19 +56,18 @@ public class SourceOperation : ISourceOperation
                 // Enum.Parse is case-sensitive here and throws on any name that is not a
                 // RequestTypeName member. For FindIntegrationMethods the same rule applies to
                 // OperationKind.
-                var t = (RequestTypeName)Enum.Parse(typeof(RequestTypeName), requestType);
-                enumFindMethodsInfo = enumFindMethodsInfo
-                    .Where(x => x.GetCustomAttributes(typeof(RequestType), true).Any(q => ((RequestType)q).Name == t))
+                var parsedRequestType = (RequestTypeName)Enum.Parse(typeof(RequestTypeName), requestType);
+                displayedMethods = displayedMethods
+                    .Where(x => x.GetCustomAttributes(typeof(RequestType), true).Any(q => ((RequestType)q).Name == parsedRequestType))
                     .ToList();
             }
 
-            methods.AddRange(enumFindMethodsInfo);
+            methods.AddRange(displayedMethods);
         }
 
         // Distinct removes repeats of the same MethodInfo, for example when more than one found
         // type yields it. It does not remove different methods that share a display name.
-        var result = methods.Distinct().ToList();
-        return result;
+        return methods.Distinct().ToList();
     }
 
     /// <summary>
@@ -77,10 +76,10 @@ public class SourceOperation : ISourceOperation
     /// </summary>
     private List<MethodInfo> FindIntegrationMethods(string sourceName = "", string methodName = "", string operationKind = "")
     {
-        var finders = FindSourceTypes(sourceName);
+        var sourceTypes = FindSourceTypes(sourceName);
         var methods = new List<MethodInfo>();
         
-        foreach (var item in finders)
+        foreach (var item in sourceTypes)
         {
             var integrationMethods = item.GetMethods()
                 .Where(x => 
@@ -130,8 +129,7 @@ public class SourceOperation : ISourceOperation
             methods.AddRange(integrationMethods);
         }
 
-        var result = methods.Distinct().ToList();
-        return result;
+        return methods.Distinct().ToList();
     }
 
     /// <summary>
@@ -182,13 +180,13 @@ public class SourceOperation : ISourceOperation
             var types = FindSourceTypes(sourceName);
             foreach (var item in types)
             {
-                var shortAttribute = (SourceType)item.GetCustomAttribute(typeof(SourceType))!;
-                if (shortAttribute == null || string.IsNullOrEmpty(shortAttribute.Key))
+                var sourceTypeAttribute = (SourceType)item.GetCustomAttribute(typeof(SourceType))!;
+                if (sourceTypeAttribute == null || string.IsNullOrEmpty(sourceTypeAttribute.Key))
                     continue;
 
                 // Add throws if two source types share the same Key. Types with no SourceType
                 // attribute or an empty Key are skipped.
-                result.Add(shortAttribute.Key, item);
+                result.Add(sourceTypeAttribute.Key, item);
             }
 
             return result;
@@ -206,10 +204,10 @@ public class SourceOperation : ISourceOperation
             var result = false;
             // Every installer in the source folder is uninstalled, because sourceName is not used
             // to filter them. Each installer is resolved from the service provider.
-            var listInstaller = _sourceTypeFinder.FindClassesOfType(typeof(ISourceInstallation),
+            var installerTypes = _sourceTypeFinder.FindClassesOfType(typeof(ISourceInstallation),
                     _config.SourcePath)
                 .ToList();
-            foreach (var item in listInstaller)
+            foreach (var item in installerTypes)
             {
                 var sourceInstaller = _serviceProvider.GetService(item);
                 // Each Uninstall is run synchronously with Wait, which wraps any failure in an
@@ -336,8 +334,8 @@ public class SourceOperation : ISourceOperation
                             {
                                 displayName = integrationAttr.DisplayName,
                                 operationKind = (int)integrationAttr.OperationKind,
-                                entityType = (int)integrationAttr.EntityType,
-                                subEntityType = (int)integrationAttr.SubEntityType,
+                                entityType = integrationAttr.EntityType,
+                                subEntityType = integrationAttr.SubEntityType,
                                 priority = 0
                             }
                         }.AsEnumerable();
@@ -368,8 +366,8 @@ public class SourceOperation : ISourceOperation
                         {
                             displayName = callbackAttr.DisplayName,
                             operationKind = (int)OperationKind.Read,
-                            entityType = (int)callbackAttr.EntityType,
-                            subEntityType = (int)callbackAttr.SubEntityType,
+                            entityType = callbackAttr.EntityType,
+                            subEntityType = callbackAttr.SubEntityType,
                             priority = 2
                         });
                     }
@@ -439,14 +437,14 @@ public class SourceOperation : ISourceOperation
     public async Task<object> InvokeMethod(string sourceName, string methodName, bool isDirectCall = false,
         ProjectMethodInfoModel projectMethodInfoModel = null, params object[] methodParameters)
     {
-        var enteredSource = await GetInstanceOfType(sourceName);
+        var sourceInstance = await GetInstanceOfType(sourceName);
         MethodInfo methodInfo = null;
         if (isDirectCall)
         {
             // A direct call looks the method up by its CLR name on the built instance and skips
             // the attribute display names. GetMethod throws if the name is overloaded and returns
             // null if the name is not found.
-            methodInfo = enteredSource.GetType().GetMethod(methodName);
+            methodInfo = sourceInstance.GetType().GetMethod(methodName);
         }
         else
         {
@@ -468,22 +466,22 @@ public class SourceOperation : ISourceOperation
             {
                 // Awaiting a dynamic value binds GetAwaiter at runtime, so the awaited result
                 // comes back as object whatever T is.
-                result = await (dynamic)methodInfo.Invoke(enteredSource, setParamsResult);
+                result = await (dynamic)methodInfo.Invoke(sourceInstance, setParamsResult);
             }
             else
             {
                 // This cast assumes a non-generic awaitable return type is Task. Any other
                 // awaitable type with GetAwaiter would fail the cast here.
-                await (Task)methodInfo.Invoke(enteredSource, setParamsResult);
+                await (Task)methodInfo.Invoke(sourceInstance, setParamsResult);
             }
         }
         else if (methodInfo.ReturnType == typeof(void))
         {
-            methodInfo.Invoke(enteredSource, setParamsResult);
+            methodInfo.Invoke(sourceInstance, setParamsResult);
         }
         else
         {
-            result = methodInfo.Invoke(enteredSource, setParamsResult);
+            result = methodInfo.Invoke(sourceInstance, setParamsResult);
         }
 
         return result;
@@ -492,13 +490,13 @@ public class SourceOperation : ISourceOperation
     /// <summary>
     /// Test Source
     /// </summary>
-    /// <param name="SourceName"></param>
+    /// <param name="sourceName"></param>
     /// <returns></returns>
-    public async Task<SourceTestReponse> TestSource(string SourceName)
+    public async Task<SourceTestReponse> TestSource(string sourceName)
     {
         // The source type must declare a public method named SourceConnectTestAsync. The cast
         // gives null if the method returns some other type.
-        return await InvokeMethod(SourceName, "SourceConnectTestAsync", true) as SourceTestReponse;
+        return await InvokeMethod(sourceName, "SourceConnectTestAsync", true) as SourceTestReponse;
     }
     #endregion
 }

@@ -58,12 +58,11 @@ public class EventPublisher : IEventPublisher
                     // A consumer matches when its assembly holds a concrete IAbstract class tagged
                     // with SourceType whose Key equals the source type ignoring case, or whose
                     // Name equals it exactly.
-                    var matchedSource = consumer.GetType().Assembly.GetTypes()
+                    isSearchedConsumer = consumer.GetType().Assembly.GetTypes()
                         .Any(x => typeof(IAbstract).IsAssignableFrom(x)
                                   && !typeof(IAbstract).IsGenericTypeDefinition && x.IsClass && !x.IsAbstract && x.GetCustomAttributes().OfType<SourceType>()
                                       .Any(st => string.Equals(st.Key, source.SourceType, StringComparison.OrdinalIgnoreCase)
                                                  || string.Equals(st.Name, source.SourceType, StringComparison.Ordinal)));
-                    isSearchedConsumer = matchedSource;
                 }
 
                 if (isSearchedConsumer)
