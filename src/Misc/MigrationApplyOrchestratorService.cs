@@ -67,7 +67,7 @@ public sealed class MigrationApplyOrchestratorService : IMigrationApplyOrchestra
         {
             ClientCode = TInfo.ProjCode,
             DbContextName = typeof(ApiContextBase).FullName ?? "ApiContextBase",
-            InitialLastCaptureId = long.TryParse(TInfo.InitialLastCaptureId, out long state) ? state : 0,
+            InitialLastCaptureId = long.TryParse(TInfo.InitialLastCaptureId, out long initialLastCaptureId) ? initialLastCaptureId : 0,
             MaxRows = 500
         };
 
@@ -286,7 +286,7 @@ public sealed class MigrationApplyOrchestratorService : IMigrationApplyOrchestra
                 // Without the clone, the item reported to hooks and to the server would carry
                 // local ids instead of global ids.
                 JObject insertValues = item.CurrentValuesRaw != null
-                    ? (JObject)((JToken)item.CurrentValuesRaw).DeepClone()
+                    ? (JObject)item.CurrentValuesRaw.DeepClone()
                     : null;
 
                 if (insertValues is null)
@@ -305,7 +305,7 @@ public sealed class MigrationApplyOrchestratorService : IMigrationApplyOrchestra
 
             case "UPDATE":
                 JObject updateValues = item.CurrentValuesRaw != null
-                    ? (JObject)((JToken)item.CurrentValuesRaw).DeepClone()
+                    ? (JObject)item.CurrentValuesRaw.DeepClone()
                     : null;
 
                 if (updateValues is null)

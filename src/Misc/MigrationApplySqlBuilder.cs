@@ -240,8 +240,7 @@ namespace LorlaNor.Services.Misc
             if (token.Type == JTokenType.Object || token.Type == JTokenType.Array)
                 return token.ToString(Newtonsoft.Json.Formatting.None);
 
-            var v = ((JValue)token).Value;
-            return v ?? (object)DBNull.Value;
+            return ((JValue)token).Value ?? DBNull.Value;
         }
 
         /// <summary>

@@ -27,8 +27,8 @@ public sealed class MigrationPendingStateService : IMigrationPendingStateService
         // sizes are capped.
         int limit = Math.Clamp(pageSize, 1, 2000);
 
-        // Materialization anındaki Committed max — Part3 sonrası yeni closed client bu değeri alırsa
-        // Part3 GROUP BY'+Part1.5'in ürettiği satırları da kapsar; lost-update boşluğu kapanır.
+        // Materialization anındaki Committed max — sonradan kapanan client bu değeri alırsa
+        // o ana kadar üretilen satırları da kapsar; lost-update boşluğu kapanır.
         long freshMax = await _db.Database.SqlQueryRaw<long?>(
                 @"SELECT MAX(""MigrationVersion"") AS ""Value""
                   FROM ""MigrationOperations""

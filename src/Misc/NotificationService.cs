@@ -133,7 +133,7 @@ namespace LorlaNor.Services.Misc
             List<UserAuthorizationGroupMatch> groupMatches = await _userAuthorizationGroupMatchRepository.GetFilter(x => x.ControllerName == scope);
             var matchedGroupIDs = groupMatches.Select(x => x.UserAuthorizationGroupID).Distinct();
 
-            var users = _userRepository.Table
+            var userIds = _userRepository.Table
                       .Join(_userAuthorizationGroupRepository.Table,
                             usr => usr.UserAuthorizationGroupID,
                             grp => grp.UserAuthorizationGroupID,
@@ -148,7 +148,7 @@ namespace LorlaNor.Services.Misc
             // A repeat for the same user, path, subject and message updates one row: the old
             // CreatedAt goes into PreviousDates, RepeatCount grows and the row becomes unread
             // again.
-            foreach (var userId in users)
+            foreach (var userId in userIds)
             {
                 // Idempotent upsert: aynı (UserID, Path, Subject, Message) bir kullanıcı için tek satır.
                 // Conflict statüsünde önceki CreatedAt'i PreviousDates'e biriktirip, sayacı +1 ve CreatedAt'i tazeliyoruz.
